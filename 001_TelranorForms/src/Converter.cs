@@ -1,0 +1,34 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Data;
+
+namespace Telranor.Forms
+{
+    public class BooleanConverter<T> : IValueConverter
+    {
+        public BooleanConverter(T trueValue, T falseValue)
+        {
+            True = trueValue;
+            False = falseValue;
+        }
+
+        public T True { get; set; }
+        public T False { get; set; }
+
+        public virtual object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return value is bool && (bool)value ? True : False;
+        }
+
+        public virtual object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return value is T && EqualityComparer<T>.Default.Equals((T)value, this.True);
+        }
+    }
+
+    public sealed class BoolToVisibilityConverter : BooleanConverter<Visibility> { public BoolToVisibilityConverter() : base(Visibility.Visible, Visibility.Collapsed) { } }
+    public sealed class InvertedBoolToVisibilityConverter : BooleanConverter<Visibility> { public InvertedBoolToVisibilityConverter() : base(Visibility.Collapsed, Visibility.Visible) { } }
+}

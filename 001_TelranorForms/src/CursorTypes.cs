@@ -1,0 +1,9 @@
+namespace Telranor.Forms
+{
+	public enum CursorTypes
+	{
+		Arrow,
+		OpenedHand,
+		ClosedHand,
+	}
+}

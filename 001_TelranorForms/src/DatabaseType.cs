@@ -1,0 +1,4 @@
+namespace Telranor.Forms
+{
+	public enum DatabaseType { MySql, Firebird, TelbeVo };
+}

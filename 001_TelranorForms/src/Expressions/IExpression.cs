@@ -1,0 +1,7 @@
+namespace Telranor.Forms.Expressions
+{
+    public interface IExpression
+    {
+        bool EvaluateBool();
+    }
+}

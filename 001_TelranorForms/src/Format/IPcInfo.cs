@@ -1,0 +1,9 @@
+namespace Telranor.Forms.Format
+{
+    public interface IPcInfo
+    {
+        string GetName();
+
+        string GetDescription();
+    }
+}

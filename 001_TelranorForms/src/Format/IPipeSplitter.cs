@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Telranor.Forms.Format
+{
+    public interface IPipeSplitter
+    {
+        List<string> Split(string input);
+    }
+}

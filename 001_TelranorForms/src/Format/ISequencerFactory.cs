@@ -1,0 +1,7 @@
+namespace Telranor.Forms.Format
+{
+	public interface ISequencerFactory
+    {
+        Sequencer Create(string sequencerString, string formGuid);
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Telranor.Forms.Format
+{
+    public interface ISystemClock
+    {
+        DateTime Now();
+    }
+}

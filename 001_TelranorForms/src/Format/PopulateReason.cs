@@ -1,0 +1,9 @@
+namespace Telranor.Forms.Format
+{
+	public enum PopulateReason
+	{
+		OpeningForm,
+		SavingForm,
+		ClickingField,
+	}
+}

@@ -1,0 +1,11 @@
+namespace Telranor.Forms.Format
+{
+
+
+	public enum PopulateTrigger
+	{
+		Open,
+		Save,
+		Click,
+	}
+}

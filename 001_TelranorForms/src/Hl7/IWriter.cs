@@ -1,0 +1,11 @@
+namespace Telranor.Forms.Hl7
+{
+	public enum Format { GD }
+
+    public interface IWriter
+    {
+        string XmlPath { get; set; }
+
+        bool Write(Data data, Format format = Format.GD);
+    }
+}

@@ -1,0 +1,110 @@
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Media;
+using System.Xml;
+
+namespace Telranor.Forms.Info;
+
+#region Object model
+
+public partial class ListBox : Control
+{
+    public List<ListBoxItem> Items;
+    public Font Font { get; set; }
+    public HorizontalAlignment HorizontalTextAlignment { get; set; }
+    public Color BackgroundColor { get; set; }
+    public string LabelName { get; set; }
+
+    public ListBox()
+    {
+        Type = Types.ListBox;
+        XmlElementName = LIST_BOX_ELEMENT_NAME;
+    }
+}
+#endregion
+
+#region Xml
+public partial class ListBox
+{
+    public override void ReadFromXml(Reader xmlReader, XmlNode node)
+    {
+        _xmlReader = xmlReader;
+
+        Name = GetName(node);
+        Position = GetPosition(node);
+        TabOrder = GetTabOrder(node);
+        MobileOrder = GetMobileOrder(node);
+        ZIndex = GetZIndex(node);
+        IsReadOnly = GetIsReadOnly(node);
+        IsRequired = GetIsRequired(node);
+        Angle = GetAngle(node);
+        Items = GetListBoxItems(node);
+        Font = GetFont(node);
+        HorizontalTextAlignment = GetHorizontalTextAlignment(node);
+        BackgroundColor = GetBackgroundColor(node);
+        LabelName = GetLabelName(node);
+        VisibilityExpression = GetVisibilityExpression(node);
+    }
+
+    public override void ReadFromControl(ContainerControl control)
+    {
+        Name = GetName(control);
+        Position = GetPosition(control);
+        TabOrder = GetTabOrder(control);
+        MobileOrder = GetMobileOrder(control);
+        ZIndex = GetZIndex(control);
+        IsReadOnly = GetIsReadOnly(control);
+        IsRequired = GetIsRequired(control);
+        Angle = GetAngle(control);
+        Items = GetListBoxItems(control);
+        Font = GetFont(control);
+        HorizontalTextAlignment = GetHorizontalTextAlignment(control);
+        BackgroundColor = GetBackgroundColor(control);
+        LabelName = GetLabelName(control);
+        VisibilityExpression = GetVisibilityExpression(control);
+    }
+
+    public override void WriteToXml(Writer xmlWriter, XmlNode node)
+    {
+        _xmlWriter = xmlWriter;
+
+        SetName(node, Name);
+        SetPosition(node, Position);
+        SetTabOrder(node, TabOrder);
+        SetMobileOrder(node, MobileOrder);
+        SetZIndex(node, ZIndex);
+        SetIsReadOnly(node, IsReadOnly);
+        SetIsRequired(node, IsRequired);
+        SetAngle(node, Angle);
+        SetListBoxItems(node, Items);
+        SetFont(node, Font);
+        SetHorizontalTextAlignment(node, HorizontalTextAlignment);
+        SetBackgroundColor(node, BackgroundColor);
+        SetLabelName(node, LabelName);
+        SetVisibilityExpression(node, VisibilityExpression);
+    }
+}
+#endregion
+
+#region Printing
+public partial class ListBox
+{
+    public override void ApplyToControl(ContainerControl control)
+    {
+        SetName(control, Name);
+        SetPosition(control, Position);
+        SetTabOrder(control, TabOrder);
+        SetMobileOrder(control, MobileOrder);
+        SetZIndex(control, ZIndex);
+        SetIsReadOnly(control, IsReadOnly);
+        SetIsRequired(control, IsRequired);
+        SetAngle(control, Angle);
+        SetListBoxItems(control, Items);
+        SetFont(control, Font);
+        SetHorizontalTextAlignment(control, HorizontalTextAlignment);
+        SetBackgroundColor(control, BackgroundColor);
+        SetLabelName(control, LabelName);
+        SetVisibilityExpression(control, VisibilityExpression);
+    }
+}
+#endregion

@@ -1,0 +1,4 @@
+namespace Telranor.Forms.Undo
+{
+    public delegate void OnAddUndoCommandHandler(ICommand command);
+}
