@@ -118,8 +118,6 @@ namespace Telranor.Printing
         }
     }
 
-    internal enum FileType { Unknown, Form };
-
     #endregion
 
     #region GroupPrinter 

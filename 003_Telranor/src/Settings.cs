@@ -1,7 +1,7 @@
 using System;
 using System.Xml.Linq;
 
-namespace Telranor
+namespace Telranor.UpdateManager
 {
     class Settings
     {

@@ -6,7 +6,7 @@ using System.ComponentModel;
 using System.Reflection;
 using System.Timers;
 
-namespace Telranor
+namespace Telranor.UpdateManager
 {
     public interface IUpdateManager 
     {

@@ -22,7 +22,7 @@ namespace Telranor.Forms.Update
                 _updateManager.UpdateCheckEvent += OnUpdateCheckEvent;
                 _updateManager.UpdateLogEvent += OnUpdateLogEvent;
 
-                string settingsPath = System.IO.Path.Combine(Utilities.Paths.GetDataDirectory(), "Telranor.UpdateManager.config");
+                string settingsPath = System.IO.Path.Combine(Paths.GetDataDirectory(), "Telranor.UpdateManager.config");
                 _updateManager.LoadSettings(settingsPath);
 
                 _updateManager.Start();
@@ -39,15 +39,15 @@ namespace Telranor.Forms.Update
             _logger.Log(LogLevel.Info, "Update Manager Result: " + e.Result.ToString());
             switch (e.Result)
             {
-                case UpdateCheckResult.UpdateAvailable:
+                case UpdateCheckResult.NewUpdate:
                     break;
-                case UpdateCheckResult.NoUpdateAvailable:
+                case UpdateCheckResult.NoUpdate:
                     break;
-                case UpdateCheckResult.ErrorNoInternet:
+                case UpdateCheckResult.Error:
                     break;
-                case UpdateCheckResult.ErrorDownloadProblem:
+                case UpdateCheckResult.Exception:
                     break;
-                case UpdateCheckResult.ErrorUpdateProblem:
+                case UpdateCheckResult.UpdateCanceled:
                     break;
             }
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Telranor.Printing.Logging;
 using Telranor.Printing.Printers.Op;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;

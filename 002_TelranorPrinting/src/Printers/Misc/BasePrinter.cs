@@ -8,6 +8,8 @@ using System.IO;
 
 namespace Telranor.Printing.Printers.Misc
 {
+    internal enum FileType { Unknown, Form };
+
     public class PrintResult
     {
         public IPrinter Printer { get; set; }
@@ -32,11 +34,11 @@ namespace Telranor.Printing.Printers.Misc
             }
         }
         /// <summary>
-        /// True becomes Idle and false becomes PrintError.
+        /// True becomes PrintSuccess and false becomes PrintError.
         /// </summary>
         protected void OnStatusChanged(IPrinter printer, bool success)
         {
-            OnStatusChanged(printer, success ? PrinterStatus.Idle : PrinterStatus.PrintError);
+            OnStatusChanged(printer, success ? PrinterStatus.PrintSuccess : PrinterStatus.PrintError);
         }
 
         public int Id { get; set; }
