@@ -5,8 +5,18 @@ set -eu
 cd "$(dirname "$0")"
 root=$(pwd)
 export MONO_IOMAP=all
+pids=()
+cleanup() {
+  for pid in "${pids[@]}"; do kill "$pid" 2>/dev/null || true; done
+  wait 2>/dev/null || true
+}
+trap cleanup EXIT
 
 dotnet build FormViewer.slnx -c Debug -nologo -v q
+
+# --- database servers (MariaDB, Firebird) ---
+
+# --- TelbeVo API stand-in ---
 
 out=tests/FormViewer.Tests/bin/Debug/net48
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)/xunit.console.exe
