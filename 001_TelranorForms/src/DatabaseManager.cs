@@ -46,7 +46,7 @@ namespace Telranor.Forms
 
         public bool CanConnect()
         {
-            return _databaseAdapter.CanConnect(null);
+            return _databaseAdapter.CanConnect();
         }
 
         private int GetSchemaVersion()

@@ -1,5 +1,4 @@
 using FirebirdSql.Data.FirebirdClient;
-using Telranor.Utils;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -307,6 +306,10 @@ namespace Telranor.Forms {
             }
 
             return success;
+        }
+
+        public bool SaveForm(string formFilePath) {
+            throw new NotSupportedException();
         }
 
         public bool SaveFormInstance(Info.Form form) {

@@ -1,8 +1,5 @@
-using Telranor.Forms.Edit;
 using Telranor.Forms.Expressions;
-using Telranor.Forms.Format;
 using Telranor.Forms.Info;
-using Telranor.Forms.Print;
 using Telranor.Forms.Undo;
 using NLog;
 using System;
@@ -82,7 +79,7 @@ namespace Telranor.Forms
         
         private NavigationModes                 _navigationMode;
         
-        public  Manager                         _undoManager                    = new Manager();
+        public  Undo.Manager                    _undoManager                    = new Undo.Manager();
         private List<PageControl>               _pages                          = new List<PageControl>();
 
         public ExpressionService                ExpressionService               { get; } = new ExpressionService(null);
@@ -108,7 +105,7 @@ namespace Telranor.Forms
             _containerFactory = new ContainerFactory(this);
             Panel.SetZIndex(_dragSelectionRectangle, int.MaxValue);
 
-            if (Settings.Mode == Modes.Edit)
+            if (Settings.Mode == Modes.Build)
             {
                 this.PreviewMouseRightButtonDown += OnPreviewMouseRightButtonDown;
             }
@@ -140,7 +137,7 @@ namespace Telranor.Forms
             var menuItem = new MenuItem
             {
                 Header = $"{container.FieldName} ({Conversion.ListToString(container.FieldValues, "|")})",
-                Icon = new Image
+                Icon = new System.Windows.Controls.Image
                 {
                     Source = new System.Windows.Media.Imaging.BitmapImage(new Uri($"pack://application:,,,/FormBuilder;component\\{ContainerControl.TypeToFriendlyImage(container.Type)}")),
                     Height = 24
@@ -165,7 +162,7 @@ namespace Telranor.Forms
                 BlurRadius = 20
             };
 
-            if (Settings.Mode == Modes.Edit)
+            if (Settings.Mode == Modes.Build)
             {
                 _canvas.AllowDrop = true;
 
@@ -2021,27 +2018,6 @@ namespace Telranor.Forms
             foreach (ContainerControl container in Containers)
             {
                 container.LockEditing(lockEditing);
-            }
-        }
-
-        public async void FillOutFormatFields(PopulateTrigger populateReason)
-        {
-            foreach (ContainerControl container in Containers)
-            {
-                if (container.Type == ContainerControl.Types.EditBox && !string.IsNullOrEmpty(container.Format))
-                {
-                    if (string.IsNullOrWhiteSpace(container.Text))
-                    {
-                        string templateGuid = Conversion.GuidToString(GetTemplateGuid());
-                        SequencerFactory sequencerFactory = new SequencerFactory(new XmlRepository(System.IO.Path.Combine(Paths.GetDataDirectory(), "sequences.xml")));
-                        Parser parser = new Parser(sequencerFactory, new SystemClock(), new PcInfo(), templateGuid);
-                        PopulateTrigger populateTrigger = parser.ParsePopulateTrigger(container.Format);
-                        if (populateReason == populateTrigger)
-                        {
-                            container.Text = await parser.Parse(container.Format, interactive: true);
-                        }
-                    }
-                }
             }
         }
     }

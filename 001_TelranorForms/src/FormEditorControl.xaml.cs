@@ -309,10 +309,10 @@ namespace Telranor.Forms
                     Scroll(-offset, 0);
                     break;
                 case Directions.Up:
-                    Scroll(0, offset);
+                    Scroll(0.0, offset);
                     break;
                 case Directions.Down:
-                    Scroll(0, -offset);
+                    Scroll(0.0, -offset);
                     break;
             }
         }

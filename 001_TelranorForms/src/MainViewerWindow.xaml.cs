@@ -6,7 +6,6 @@ using Telranor.Printing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Http;
 using NLog;
-using Xceed.Wpf.Toolkit.Zoombox;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -450,7 +449,7 @@ namespace Telranor.Forms
         {
             bool closeWindow = false;
 
-            if (commandArguments.Action == CommandAction.None)
+            if (commandArguments.Action == CommandAction.Undefined)
             {
                 return false;
             }

@@ -31,6 +31,8 @@ namespace Telranor.Forms
                             return OsTypes.Win8;
                     }
                     break;
+                case 10:
+                    return (version.Build >= 22000) ? OsTypes.Windows11 : OsTypes.Windows10;
             }
             return OsTypes.Unknown;
         }
@@ -43,6 +45,8 @@ namespace Telranor.Forms
             WinVista = 3,
             Win7 = 4,
             Win8 = 5,
+            Windows10 = 6,
+            Windows11 = 7,
         }
     }
 }

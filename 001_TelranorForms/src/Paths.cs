@@ -31,7 +31,7 @@ namespace Telranor.Forms
 
         public static string GetDataDirectory()
         {
-            string subdirectory = (Settings.Mode == Modes.Builder) ? BUILDER_DIRECTORY_NAME : VIEWER_DIRECTORY_NAME;
+            string subdirectory = (Settings.Mode == Modes.Build) ? BUILDER_DIRECTORY_NAME : VIEWER_DIRECTORY_NAME;
             return Path.Combine(Path.Combine(GetGdAppDataDirectory(), FORMS_DIRECTORY_NAME), subdirectory);
         }
 

@@ -79,7 +79,7 @@ namespace Telranor.Forms.Expressions
                 return true;
             }
 
-            string expressionText = ReplaceKeysWithValues(_text, _keyValues);
+            string expressionText = ReplaceKeysWithValues(_text, _keyValues).Trim();
             bool flip = false;
             if (expressionText.StartsWith("!"))
             {

@@ -24,12 +24,12 @@ namespace Telranor.Forms.Hl7
         {
             string timestamp = DateTime.Now.ToString("yyyy_MM_dd__HH_mm_ss__fff");
             string filename = String.Format("hl7_export__{0}.xml", timestamp);
-            if (Directory.Exists(Properties.Settings.Default.Hl7ExportPath) == false)
+            if (Directory.Exists(Settings.Hl7ExportPath) == false)
             {
                 return false;
             }
 
-            _writer.XmlPath = Path.Combine(Properties.Settings.Default.Hl7ExportPath, filename);
+            _writer.XmlPath = Path.Combine(Settings.Hl7ExportPath, filename);
             return _writer.Write(hl7Data, Telranor.Forms.Hl7.Format.GD);
         }
 

@@ -1,4 +1,3 @@
-using Telranor.Forms.Popups;
 using System;
 using System.Collections.Generic;
 using System.IO;

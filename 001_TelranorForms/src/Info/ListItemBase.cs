@@ -11,7 +11,7 @@ namespace Telranor.Forms.Info
         {
             System.Collections.Generic.List<T> items = new System.Collections.Generic.List<T>();
 
-            System.Collections.Generic.List<string> strings = StringUtilities.Conversion.StringToList(backtickSeparated, "`");
+            System.Collections.Generic.List<string> strings = Conversion.StringToList(backtickSeparated, "`");
 
             for (int i = 0; i < strings.Count; i += 3)
             {
@@ -39,7 +39,7 @@ namespace Telranor.Forms.Info
                 strings.Add(item.SelectedExpression);
             }
 
-            return StringUtilities.Conversion.ListToString(strings, "`");
+            return Conversion.ListToString(strings, "`");
         }
     }
 }

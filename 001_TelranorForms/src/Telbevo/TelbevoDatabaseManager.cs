@@ -121,15 +121,15 @@ namespace Telranor.Forms.Telbevo
         public async Task<List<FormInfo>> GetFormInfos(int maxFormAgeInSeconds)
         {
             DateTime maxFormAge = DateTime.MinValue;
-            if (Telranor.Forms.Properties.Settings.Default.MaxRecentFormAgeInSeconds > 0)
+            if (Settings.MaxRecentFormAgeInSeconds > 0)
             {
                 maxFormAge = DateTime.UtcNow.AddSeconds(-maxFormAgeInSeconds);
             }
 
             int maxFormCount = 10000; // Limit to 10,000 most recent forms if max count is not specified
-            if (Telranor.Forms.Properties.Settings.Default.MaxRecentFormCount > 0)
+            if (Settings.MaxRecentFormCount > 0)
             {
-                maxFormCount = Properties.Settings.Default.MaxRecentFormCount;
+                maxFormCount = Settings.MaxRecentFormCount;
             }
 
             var payload = new { beginTime = maxFormAge.ToString("o"), currentPage = 1, pageSize = maxFormCount };

@@ -3,7 +3,7 @@
  * the form to a PDF in that folder through the virtual PDF printer. Once that job reports success,
  * a timestamped XML info file is written beside it naming the destinations, the PDF path and the
  * auto-send flag. StartPrinting only launches the first stage and returns at once, and the final
- * Idle or PrintError status arrives later from the finish callback.
+ * PrintSuccess or PrintError status arrives later from the finish callback.
  */
 using System.IO;
 using System.Xml;

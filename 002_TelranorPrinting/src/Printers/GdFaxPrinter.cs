@@ -2,7 +2,7 @@
  * Sends a form to the email/fax forwarding folder as a PDF whose file name carries the fax job
  * options: document type, an optional auto-send flag, the fax number list, a timestamp and the
  * form's name. The form viewer prints the form to that path through the virtual PDF printer on a
- * background worker. The finish callback then turns the boolean result into an Idle or PrintError
+ * background worker. The finish callback then turns the boolean result into a PrintSuccess or PrintError
  * status.
  */
 using System;

@@ -4,7 +4,7 @@
  * once, at construction, into a server part and a share part. Each job runs on a BackgroundWorker
  * from a small pool owned by the instance. A free worker is reused, a new one is created while
  * under the limit, and a job is refused when all are busy. The worker waits for the viewer to exit
- * and reports Idle or PrintError when it completes.
+ * and reports PrintSuccess or PrintError when it completes.
  */
 using System;
 using System.Collections.Generic;

@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using Telranor.UpdateManager;
+using Xunit;
+
+namespace Telranor.Tests
+{
+    public class UpdateManagerTests : IDisposable
+    {
+        private readonly string _previousDirectory = Environment.CurrentDirectory;
+        private readonly string _settingsPath = Path.Combine(Path.GetTempPath(), "Telranor.UpdateManager." + Guid.NewGuid().ToString("N") + ".config");
+
+        public UpdateManagerTests()
+        {
+            // The check starts wyUpdate.exe (the stand-in from stubs/) by name with its assembly folder as working
+            // directory. Windows looks for it there; Mono looks in the caller's current directory, so the tests run
+            // from that folder (they write nothing there).
+            Environment.CurrentDirectory = Path.GetDirectoryName(typeof(UpdateCheckResult).Assembly.Location);
+        }
+
+        public void Dispose()
+        {
+            Environment.CurrentDirectory = _previousDirectory;
+            Environment.SetEnvironmentVariable("WYUPDATE_EXIT_CODE", null);
+            File.Delete(_settingsPath);
+        }
+
+        [Theory]
+        [InlineData(2, UpdateCheckResult.NewUpdate)]
+        [InlineData(0, UpdateCheckResult.NoUpdate)]
+        [InlineData(1, UpdateCheckResult.Error)]
+        public void StartRunsWyUpdateAndReportsItsExitCode(int exitCode, UpdateCheckResult expected)
+        {
+            Environment.SetEnvironmentVariable("WYUPDATE_EXIT_CODE", exitCode.ToString());
+            IUpdateManager updateManager = new Telranor.UpdateManager.UpdateManager();
+            var results = new BlockingCollection<UpdateCheckResult>();
+            updateManager.UpdateCheckEvent += (sender, e) => results.Add(e.Result);
+
+            Assert.True(updateManager.LoadSettings(WriteSettings("YES")));
+            updateManager.Start();
+
+            Assert.True(results.TryTake(out UpdateCheckResult result, TimeSpan.FromSeconds(30)));
+            Assert.Equal(expected, result);
+        }
+
+        [Fact]
+        public void StartRunsNoCheckWhenUpdateOnStartupIsNo()
+        {
+            IUpdateManager updateManager = new Telranor.UpdateManager.UpdateManager();
+            var log = new List<string>();
+            updateManager.UpdateLogEvent += (sender, e) => log.Add(e.Message);
+
+            Assert.True(updateManager.LoadSettings(WriteSettings("NO")));
+            updateManager.Start();
+
+            Assert.Contains("\tUpdate on startup: NO", log);
+            Assert.DoesNotContain(log, message => message.StartsWith("Checking for updates"));
+        }
+
+        private string WriteSettings(string updateOnStartup)
+        {
+            File.WriteAllText(_settingsPath, "<update_settings><enable_updates>NO</enable_updates>" +
+                $"<update_on_startup>{updateOnStartup}</update_on_startup></update_settings>");
+            return _settingsPath;
+        }
+    }
+}
