@@ -79,7 +79,7 @@ namespace Telranor.Forms
 		{
 			Type = type;
 			_form = form;
-			Background = Brushes.Transparent;
+			Background = Settings.Mode == Modes.Build ? Brushes.Transparent : null; // the builder selects by a click anywhere in the item
 			KeyboardNavigation.SetTabNavigation(this, KeyboardNavigationMode.Local);
 
 			switch (type)
@@ -130,7 +130,7 @@ namespace Telranor.Forms
 			case Types.Line:
 				_shape = new System.Windows.Shapes.Line();
 				SizeChanged += (sender, e) => UpdateLine();
-				_content = _shape;
+				_content = new Canvas { Children = { _shape } }; // a canvas does not clip a line thicker than its item is high
 				break;
 			case Types.ListBox:
 				_listBox = new System.Windows.Controls.ListBox { SelectionMode = SelectionMode.Multiple };
@@ -307,8 +307,9 @@ namespace Telranor.Forms
 
 		public void SetNavigationMode(NavigationModes navigationMode)
 		{
-			// Panning and the builder's editing take the mouse away from the hosted control
-			_content.IsHitTestVisible = navigationMode == NavigationModes.Point && Settings.Mode != Modes.Build;
+			// Panning and the builder's editing take the mouse away from the hosted control; lines and
+			// rectangles never take it, so that they do not cover the items beneath them
+			_content.IsHitTestVisible = navigationMode == NavigationModes.Point && Settings.Mode != Modes.Build && _shape == null;
 		}
 
 		private void Input_Changed(object sender, RoutedEventArgs e)

@@ -56,6 +56,10 @@ namespace Telranor.Tests
             string pdfPath = Path.Combine(_tempDirectory, "printed.pdf");
             string enetDirectory = Path.Combine(Paths.GetGdProgramDataDirectory(), @"e-Net\Messenger\Forwarding");
             Directory.CreateDirectory(Paths.GetEmailFaxForwardingDirectory());
+            if (Directory.Exists(enetDirectory))
+            {
+                Directory.Delete(enetDirectory, true);
+            }
             Directory.CreateDirectory(enetDirectory);
             PrinterLibrary library = LoadLibrary(Printer(1, "WINDOWS_PRINTER", 0, ""), Printer(2, "GD_PDF_PRINTER", 1, pdfPath),
                 Printer(3, "GD_EMAIL_PRINTER", -1, "a@x.org"), Printer(4, "GD_FAX_PRINTER", 2, "555-1234"),
