@@ -1,5 +1,5 @@
 /*
- * Stand-in for the TelbeVo (D-Scribe X) web API, the outside server behind DatabaseType.TelbeVo. It serves the four
+ * Stand-in for the TelbeVo web API, the outside server behind DatabaseType.TelbeVo. It serves the four
  * calls TelbevoDatabaseManager and FileUploader make, keeping uploaded files in memory while it runs:
  *   GET  api/v1/meta/version              -> the stand-in's version
  *   POST api/v1/forms/upload              -> multipart part "file"; answers the new form id ("0" when no file came)
