@@ -86,10 +86,10 @@ namespace Telranor.Tests
         [Fact]
         public void CommandLineDatabaseChoiceTakesEffectButIsNotSaved()
         {
-            var commandArguments = new CommandArguments { DatabaseType = DatabaseType.Firebird, MySqlIp = "10.1.2.3" };
+            var commandArguments = new CommandArguments { DatabaseType = DatabaseType.Firebird, MySqlIp = "127.0.0.2" };
             Settings.Initialize(commandArguments);
             Assert.Equal(DatabaseType.Firebird, Settings.DatabaseType);
-            Assert.Equal("10.1.2.3", Settings.DatabaseServerIp);
+            Assert.Equal("127.0.0.2", Settings.DatabaseServerIp);
             Assert.True(Settings.Save());
 
             Settings.Load(new CommandArguments());
