@@ -46,6 +46,7 @@ namespace Telranor.Tests
             string downloaded = manager.DownloadFormFile(formInfos[0].Id).Result;
             Assert.Equal(Path.Combine(Paths.GetTempDirectory(), Path.GetFileName(second)), downloaded);
             Assert.Equal(File.ReadAllBytes(second), File.ReadAllBytes(downloaded));
+            File.Delete(downloaded);
         }
 
         [Fact]
