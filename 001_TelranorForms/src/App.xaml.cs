@@ -38,7 +38,6 @@ namespace Telranor.Forms
         {
             _logger.Debug("base.OnStartup(e);");
             base.OnStartup(e);
-            CursorHelper.Initialize();
 
             _logger.Debug("Creating mainViewerWindow...");
             MainViewerWindow mainViewerWindow = new MainViewerWindow(_serviceProvider, _commandArguments);

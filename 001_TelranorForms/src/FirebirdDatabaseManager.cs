@@ -516,6 +516,20 @@ namespace Telranor.Forms {
             return null;
         }
 
+        public string GetFormGuidFromSaveEventGuid(string saveEventGuid) {
+            var sql = @"SELECT form_guid FROM form_save_events
+                WHERE
+                    guid = @guid;";
+            var parameters = new Dictionary<string, object> {
+                {"guid", saveEventGuid}
+            };
+
+            if (_databaseAdapter.ExecuteScalar(sql, parameters, out var scalar) && scalar != null)
+                return Convert.ToString(scalar);
+
+            return null;
+        }
+
         public Task<List<Telbevo.FormInfo>> GetFormInfos(int maxFormAgeInSeconds) {
             return null;
         }

@@ -24,6 +24,8 @@ namespace Telranor.Forms
 
         Info.Data LoadFormData(int formId);
 
+        string GetFormGuidFromSaveEventGuid(string saveEventGuid);
+
 		System.Threading.Tasks.Task<List<Telbevo.FormInfo>> GetFormInfos(int maxFormAgeInSeconds);
 
 

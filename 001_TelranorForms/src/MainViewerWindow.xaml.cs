@@ -742,6 +742,7 @@ namespace Telranor.Forms
 
         private void OpenFormBySaveEventGuid(string saveEventGuid)
         {
+            OpenFormByIdOrGuid(_databaseManager?.GetFormGuidFromSaveEventGuid(saveEventGuid));
         }
 
         #endregion Open File Command

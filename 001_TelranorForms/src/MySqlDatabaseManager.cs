@@ -928,6 +928,26 @@ END
       return formData;
     }
 
+    /// <summary>
+    /// Returns null when no form holds that save event, or when the query fails.
+    /// </summary>
+    public string GetFormGuidFromSaveEventGuid(string saveEventGuid)
+    {
+      var sqlText = @"SELECT form_instances.guid FROM form_instances, form_save_events
+                WHERE
+                    form_save_events.form_id = form_instances.id AND form_save_events.guid = @guid;";
+
+      var parameters = new Dictionary<string, object> {{"guid", saveEventGuid}};
+
+      object result;
+      if (_databaseAdapter.ExecuteScalar(sqlText, parameters, out result) && result != null)
+      {
+        return Convert.ToString(result);
+      }
+
+      return null;
+    }
+
     public Task<List<Telbevo.FormInfo>> GetFormInfos(int maxFormAgeInSeconds)
     {
       return null;

@@ -31,8 +31,6 @@ namespace Telranor.Forms
                             return OsTypes.Win8;
                     }
                     break;
-                case 10:
-                    return (version.Build >= 22000) ? OsTypes.Windows11 : OsTypes.Windows10;
             }
             return OsTypes.Unknown;
         }

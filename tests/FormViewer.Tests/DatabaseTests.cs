@@ -32,13 +32,13 @@ namespace Telranor.Tests
             Assert.True(database.Initialize(Settings.DatabaseServerIp));
 
             adapter.SetDatabaseInConnectionString(true);
-            Assert.True(adapter.ExecuteReader("SELECT setting_value FROM form_settings WHERE setting_name = 'schema_version'", null,
-                out List<Dictionary<string, object>> rows));
+            Assert.True(adapter.ExecuteReader("SELECT setting_value FROM form_settings WHERE setting_name = @name",
+                new Dictionary<string, object> { { "name", "schema_version" } }, out List<Dictionary<string, object>> rows));
             Assert.Equal("4", Assert.Single(rows)["setting_value"]);
         }
 
         [Fact]
-        public void MySqlSaveFormLoadsBackByGuidAndByIdAndASecondSaveStoresOnlyTheNewSaveEvent()
+        public void MySqlSaveFormLoadsBackByGuidByIdAndBySaveEventAndASecondSaveStoresOnlyTheNewSaveEvent()
         {
             IDatabaseManager database = new MySqlDatabaseManager();
             Assert.True(database.Initialize(Settings.DatabaseServerIp));
@@ -49,6 +49,7 @@ namespace Telranor.Tests
             AssertLoadedForm(form, database.LoadTemplate(formGuid), database.LoadFormData(formGuid));
             AssertLoadedForm(form, database.LoadTemplate(form.Data.Id), database.LoadFormData(form.Data.Id));
             Assert.Equal("patient,42", database.LoadFormData(formGuid).KeyValueString);
+            Assert.Equal(formGuid, database.GetFormGuidFromSaveEventGuid(Conversion.GuidToString(form.Data.SaveEvents[1].Guid)));
 
             form.Data.SaveEvents.Add(MakeSaveEvent("Third", new DateTime(2024, 3, 3, 12, 0, 0), ("Notes", new[] { "later" })));
             Assert.True(database.SaveForm(form));
@@ -56,7 +57,7 @@ namespace Telranor.Tests
         }
 
         [Fact]
-        public void FirebirdInitializeOnTheNewDatabaseFileAndSaveFormLoadsBackByGuid()
+        public void FirebirdInitializeOnTheNewDatabaseFileAndSaveFormLoadsBackByGuidAndBySaveEvent()
         {
             IDatabaseManager database = new FirebirdDatabaseManager();
             Assert.True(database.Initialize(Settings.DatabasePath));
@@ -65,6 +66,7 @@ namespace Telranor.Tests
             Assert.True(database.SaveForm(form));
             string formGuid = Conversion.GuidToString(form.Data.Guid);
             AssertLoadedForm(form, database.LoadTemplate(formGuid), database.LoadFormData(formGuid));
+            Assert.Equal(formGuid, database.GetFormGuidFromSaveEventGuid(Conversion.GuidToString(form.Data.SaveEvents[1].Guid)));
         }
 
         [Fact]
@@ -75,11 +77,13 @@ namespace Telranor.Tests
             Assert.True(mySql.Initialize(Settings.DatabaseServerIp));
             Assert.Null(mySql.LoadTemplate(unknownGuid));
             Assert.Empty(mySql.LoadFormData(unknownGuid).SaveEvents);
+            Assert.Null(mySql.GetFormGuidFromSaveEventGuid(unknownGuid));
 
             IDatabaseManager firebird = new FirebirdDatabaseManager();
             Assert.True(firebird.Initialize(Settings.DatabasePath));
             Assert.Null(firebird.LoadTemplate(unknownGuid));
             Assert.Empty(firebird.LoadFormData(unknownGuid).SaveEvents);
+            Assert.Null(firebird.GetFormGuidFromSaveEventGuid(unknownGuid));
 
             // Nothing listens on port 3099.
             IDatabaseManager absent = new FirebirdDatabaseManager();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Telranor.Printing;
 using Telranor.Printing.Printers;
 using Xunit;
@@ -61,9 +62,16 @@ namespace Telranor.Tests
                 Directory.Delete(enetDirectory, true);
             }
             Directory.CreateDirectory(enetDirectory);
+            // Forwarding infos of earlier jobs, one for each second this test may take, still wait to be sent.
+            for (int second = 0; second < 30; second++)
+            {
+                string timeStamp = DateTime.Now.AddSeconds(second).ToString("yyyy_MM_dd__HH_mm_ss");
+                File.WriteAllText(Path.Combine(enetDirectory, $"forwarding_info__{timeStamp}.xml"), "<waiting/>");
+            }
             PrinterLibrary library = LoadLibrary(Printer(1, "WINDOWS_PRINTER", 0, ""), Printer(2, "GD_PDF_PRINTER", 1, pdfPath),
                 Printer(3, "GD_EMAIL_PRINTER", -1, "a@x.org"), Printer(4, "GD_FAX_PRINTER", 2, "555-1234"),
-                Printer(5, "ENET_PRINTER", 3, "clinic"), Printer(7, "GD_EMAIL_PRINTER", -1, "b@x.org;a@x.org"), Group(6, 4, 3, 7));
+                Printer(5, "ENET_PRINTER", -1, "clinic"), Printer(8, "ENET_PRINTER", -1, "ward"), Group(9, 3, 5, 8),
+                Printer(7, "GD_EMAIL_PRINTER", -1, "b@x.org;a@x.org"), Group(6, 4, 3, 7));
 
             Assert.Equal(PrinterStatus.PrintSuccess, Print(library, _formPath));
 
@@ -71,9 +79,15 @@ namespace Telranor.Tests
             string[] forwarded = Directory.GetFiles(Paths.GetEmailFaxForwardingDirectory()).Select(Path.GetFileName).ToArray();
             Assert.Single(forwarded, name => name.StartsWith("Form-[Email-AutoSend,a@x.org;b@x.org,") && name.EndsWith(",Report.pdf"));
             Assert.Single(forwarded, name => name.StartsWith("Form-[Fax-AutoSend,555-1234,") && name.EndsWith(",Report.pdf"));
-            Assert.True(File.Exists(Path.Combine(enetDirectory, "Report.pdf")));
-            string forwardingInfo = File.ReadAllText(Assert.Single(Directory.GetFiles(enetDirectory, "forwarding_info__*.xml")));
-            Assert.Contains("<destinations>clinic</destinations>", forwardingInfo);
+            // Each e-Net destination gets a forwarding info of its own, naming its own PDF, and the waiting ones stay.
+            XDocument[] infos = Directory.GetFiles(enetDirectory, "forwarding_info__*.xml")
+                .Select(path => XDocument.Parse(File.ReadAllText(path))).ToArray();
+            Assert.Equal(30, infos.Count(info => info.Root.Name == "waiting"));
+            var enetJobs = infos.Where(info => info.Root.Name == "forwarding_info")
+                .ToDictionary(info => info.Root.Element("destinations").Value, info => info.Root.Element("file_to_forward").Value);
+            Assert.Equal(new[] { "clinic", "ward" }, enetJobs.Keys.OrderBy(destination => destination));
+            Assert.Equal(new[] { "Report (1).pdf", "Report.pdf" }, enetJobs.Values.Select(Path.GetFileName).OrderBy(name => name));
+            Assert.All(enetJobs.Values, pdf => Assert.True(File.Exists(pdf)));
         }
 
         [Fact]

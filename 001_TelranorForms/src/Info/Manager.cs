@@ -180,9 +180,17 @@ namespace Telranor.Forms.Info
             return _form.Validate();
         }
 
+        /// <summary>
+        /// Exports what is on screen: unsaved values go in as a save event of their own, which the form's
+        /// list of save events does not keep.
+        /// </summary>
         public bool ExportToHl7()
         {
             ReadDataFromControl(false);
+            if (_isDirty || _formInfo.Data.SaveEvents.Count == 0)
+            {
+                _formInfo.Data.SaveEvents.Add(CreateSaveEvent());
+            }
             return new Hl7.Manager().Export(_formInfo);
         }
 
@@ -213,7 +221,8 @@ namespace Telranor.Forms.Info
                 _savePath = null;
 
                 _form.ClearSaveEvents();
-                _form.SetKeyValueString(!string.IsNullOrEmpty(Settings.CommandArgKeyValueString) ? Settings.CommandArgKeyValueString : Settings.KeyValueString);
+                _form.SetKeyValueString(!string.IsNullOrEmpty(Settings.CommandArgKeyValueString) ? Settings.CommandArgKeyValueString
+                    : !string.IsNullOrEmpty(form.Data.KeyValueString) ? form.Data.KeyValueString : Settings.KeyValueString);
                 _form.SetPages(form.Template.Pages);
                 _form.SetTemplateGuid(form.Template.Guid);
                 _form.SetTemplateRevision(form.Template.Revision);

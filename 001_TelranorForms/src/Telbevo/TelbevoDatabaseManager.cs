@@ -118,6 +118,11 @@ namespace Telranor.Forms.Telbevo
             return null;
         }
 
+        public string GetFormGuidFromSaveEventGuid(string saveEventGuid)
+        {
+            return null;
+        }
+
         public async Task<List<FormInfo>> GetFormInfos(int maxFormAgeInSeconds)
         {
             DateTime maxFormAge = DateTime.MinValue;

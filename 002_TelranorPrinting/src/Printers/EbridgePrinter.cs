@@ -125,9 +125,8 @@ namespace Telranor.Printing.Printers
         private string GetForwardingInfoPath()
         {
             var filename = string.Format("forwarding_info__{0}.xml", Paths.GetTimeStamp()); 
-            filename = Paths.GetUniquePath(filename);
 
-            return Path.Combine(GetEnetForwardingDirectory(), filename);
+            return Paths.GetUniquePath(Path.Combine(GetEnetForwardingDirectory(), filename));
         }
 
         private XmlDocument CreateXmlDocument()
