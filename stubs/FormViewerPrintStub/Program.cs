@@ -3,8 +3,8 @@
  * (FormViewer.exe action=print "path=<form>" "printer_name=<queue>" ["printer_server=<server>"], a WPF program)
  * and the "GD PDF" printer driver, which writes what is printed to it to the PDF file named by the registry value
  * HKCU\Software\GD PDF\OutputFile. The printing library starts it as FormViewer.exe (tests copy it to
- * Paths.GetFormViewerExePath()). It exits 1 when the form file cannot be read, as the viewer does when its print
- * command fails; otherwise, when the queue is "GD PDF", it writes a one-page PDF naming the form to OutputFile,
+ * Paths.GetFormViewerExePath()). It exits 1 when the form file is missing (it is not read), as the viewer does when
+ * its print command fails; otherwise, when the queue is "GD PDF", it writes a one-page PDF naming the form to OutputFile,
  * and exits 0.
  */
 using System;

@@ -6,7 +6,7 @@
  *   POST api/v1/forms/search              -> {beginTime, currentPage, pageSize}; forms added after beginTime, newest first
  *   GET  api/v1/forms/download/{id}/gdf   -> the stored bytes, the form name in Content-Disposition
  * Every request must carry X-Api-Key equal to the key given at start, else 401.
- * Usage: mono TelbevoApi.exe <port> <api key> [creator display name]   (listens on http://127.0.0.1:<port>/)
+ * Usage: mono TelbevoApi.exe <port> <api key>   (listens on http://127.0.0.1:<port>/)
  */
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
@@ -25,18 +25,9 @@ namespace Telranor.Stubs.TelbevoApi
     public class StoredForm
     {
         public int Id { get; set; }
-        public int ParentId { get; set; }
-        public int AttachmentId { get; set; }
-        public int TypeId { get; set; }
         public string FormName { get; set; }
-        public string TemplateGuid { get; set; }
-        public int TemplateRevision { get; set; }
-        public DateTime DateCreated { get; set; }
         public DateTime DateAdded { get; set; }
-        public DateTime? DateModified { get; set; }
         public string CreatedByDisplayName { get; set; }
-        public string ClientFileName { get; set; }
-        public string AttachmentName { get; set; }
 
         [JsonIgnore]
         public byte[] Content { get; set; }
@@ -59,19 +50,19 @@ namespace Telranor.Stubs.TelbevoApi
             DateTimeZoneHandling = DateTimeZoneHandling.Utc
         };
 
+        private const string CREATOR_DISPLAY_NAME = "TelbeVo user";
+
         private static string _apiKey;
-        private static string _creator;
 
         public static int Main(string[] args)
         {
             if (args.Length < 2)
             {
-                Console.Error.WriteLine("usage: TelbevoApi.exe <port> <api key> [creator display name]");
+                Console.Error.WriteLine("usage: TelbevoApi.exe <port> <api key>");
                 return 2;
             }
 
             _apiKey = args[1];
-            _creator = args.Length > 2 ? args[2] : "TelbeVo user";
 
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{int.Parse(args[0])}/");
@@ -156,7 +147,6 @@ namespace Telranor.Stubs.TelbevoApi
 
             ContentDispositionHeaderValue disposition = file.Headers.ContentDisposition;
             string fileName = Path.GetFileName(disposition.FileNameStar ?? disposition.FileName?.Trim('"') ?? "form.gdf");
-            DateTime now = DateTime.UtcNow;
 
             lock (_forms)
             {
@@ -164,14 +154,10 @@ namespace Telranor.Stubs.TelbevoApi
                 {
                     Id = _forms.Count + 1,
                     FormName = Path.GetFileNameWithoutExtension(fileName),
-                    DateCreated = now,
-                    DateAdded = now,
-                    CreatedByDisplayName = _creator,
-                    ClientFileName = fileName,
-                    AttachmentName = fileName,
+                    DateAdded = DateTime.UtcNow,
+                    CreatedByDisplayName = CREATOR_DISPLAY_NAME,
                     Content = file.ReadAsByteArrayAsync().Result
                 };
-                form.AttachmentId = form.Id;
                 _forms.Add(form);
 
                 return form.Id;

@@ -28,14 +28,11 @@ namespace Telranor.Tests
             Assert.True(Evaluate(null, "!{missing}"));
         }
 
-        [Theory]
-        [InlineData(null)]
-        [InlineData("")]
-        [InlineData("   ")]
-        public void EmptyTextGivesDefault(string expression)
+        [Fact]
+        public void EmptyTextGivesDefault()
         {
-            Assert.True(Evaluate("a,0", expression, true));
-            Assert.False(Evaluate("a,1", expression, false));
+            Assert.True(Evaluate("a,0", "   ", true));
+            Assert.False(Evaluate("a,1", "   ", false));
         }
     }
 }

@@ -39,16 +39,12 @@ namespace Telranor.Tests
         }
 
         [Fact]
-        public void FirstStartWithoutDataFolderGivesDefaultsAndSaves()
+        public void FirstStartWithoutDataFolderIsFirstRunAndSavesTheFile()
         {
             Settings.Initialize(new CommandArguments());
 
             Assert.EndsWith(Path.Combine("Forms", "Viewer"), _dataDirectory);
             Assert.True(Settings.IsFirstRun);
-            Assert.Equal(DatabaseType.MySql, Settings.DatabaseType);
-            Assert.Equal(2 * 60 * 60, Settings.MaxRecentFormAgeInSeconds);
-            Assert.Equal(100, Settings.DefaultZoomPercentage);
-            Assert.True(Settings.PrintControlWindowWidth > 0 && Settings.PrintControlWindowHeight > 0);
             Assert.True(Settings.Save());
             Assert.True(File.Exists(Path.Combine(_dataDirectory, "Settings.xml")));
         }

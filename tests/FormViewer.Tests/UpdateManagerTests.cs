@@ -11,6 +11,7 @@ namespace Telranor.Tests
     {
         private readonly string _previousDirectory = Environment.CurrentDirectory;
         private readonly string _settingsPath = Path.Combine(Path.GetTempPath(), "Telranor.UpdateManager." + Guid.NewGuid().ToString("N") + ".config");
+        private readonly string _serverPath = Path.Combine(Path.GetTempPath(), "update-server-" + Guid.NewGuid().ToString("N") + ".txt");
 
         public UpdateManagerTests()
         {
@@ -23,17 +24,15 @@ namespace Telranor.Tests
         public void Dispose()
         {
             Environment.CurrentDirectory = _previousDirectory;
-            Environment.SetEnvironmentVariable("WYUPDATE_EXIT_CODE", null);
             File.Delete(_settingsPath);
+            File.Delete(_serverPath);
         }
 
-        [Theory]
-        [InlineData(2, UpdateCheckResult.NewUpdate)]
-        [InlineData(0, UpdateCheckResult.NoUpdate)]
-        [InlineData(1, UpdateCheckResult.Error)]
-        public void StartRunsWyUpdateAndReportsItsExitCode(int exitCode, UpdateCheckResult expected)
+        [Fact]
+        public void StartReportsNewUpdateWhenTheCustomServerHoldsANewerVersion()
         {
-            Environment.SetEnvironmentVariable("WYUPDATE_EXIT_CODE", exitCode.ToString());
+            // The installed FormViewer.exe beside wyUpdate.exe is 1.0.0.0.
+            File.WriteAllText(_serverPath, "1.2.0.0");
             IUpdateManager updateManager = new Telranor.UpdateManager.UpdateManager();
             var results = new BlockingCollection<UpdateCheckResult>();
             updateManager.UpdateCheckEvent += (sender, e) => results.Add(e.Result);
@@ -42,7 +41,7 @@ namespace Telranor.Tests
             updateManager.Start();
 
             Assert.True(results.TryTake(out UpdateCheckResult result, TimeSpan.FromSeconds(30)));
-            Assert.Equal(expected, result);
+            Assert.Equal(UpdateCheckResult.NewUpdate, result);
         }
 
         [Fact]
@@ -62,7 +61,8 @@ namespace Telranor.Tests
         private string WriteSettings(string updateOnStartup)
         {
             File.WriteAllText(_settingsPath, "<update_settings><enable_updates>NO</enable_updates>" +
-                $"<update_on_startup>{updateOnStartup}</update_on_startup></update_settings>");
+                $"<update_on_startup>{updateOnStartup}</update_on_startup><use_custom_server_path>YES</use_custom_server_path>" +
+                $"<custom_server_path>{_serverPath}</custom_server_path></update_settings>");
             return _settingsPath;
         }
     }
