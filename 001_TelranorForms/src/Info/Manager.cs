@@ -182,16 +182,25 @@ namespace Telranor.Forms.Info
 
         /// <summary>
         /// Exports what is on screen: unsaved values go in as a save event of their own, which the form's
-        /// list of save events does not keep.
+        /// save events do not keep.
         /// </summary>
         public bool ExportToHl7()
         {
             ReadDataFromControl(false);
-            if (_isDirty || _formInfo.Data.SaveEvents.Count == 0)
+            List<SaveEvent> saveEvents = _formInfo.Data.SaveEvents;
+            if (_isDirty || saveEvents.Count == 0)
             {
-                _formInfo.Data.SaveEvents.Add(CreateSaveEvent());
+                _formInfo.Data.SaveEvents = new List<SaveEvent>(saveEvents) { CreateSaveEvent() };
             }
-            return new Hl7.Manager().Export(_formInfo);
+
+            try
+            {
+                return new Hl7.Manager().Export(_formInfo);
+            }
+            finally
+            {
+                _formInfo.Data.SaveEvents = saveEvents;
+            }
         }
 
         public void CloseFile()
