@@ -136,10 +136,11 @@ namespace Telranor.Forms
         {
             try
             {
-                var image = new System.Drawing.Bitmap(path);
-
-                return Convert.ToBase64String((byte[])TypeDescriptor.GetConverter(typeof(System.Drawing.Bitmap)).
-                    ConvertTo(image, typeof(byte[])));
+                using (var image = new System.Drawing.Bitmap(path))
+                {
+                    return Convert.ToBase64String((byte[])TypeDescriptor.GetConverter(typeof(System.Drawing.Bitmap)).
+                        ConvertTo(image, typeof(byte[])));
+                }
             }
             catch (Exception)
             {

@@ -34,7 +34,10 @@ namespace Telranor.Forms
         private static Cursor GetCursor(String resourceName)
         {
             var resource = Application.GetResourceStream(new Uri("\\Resources\\Cursors\\" + resourceName, UriKind.Relative));
-            return new Cursor(resource.Stream);
+            using (var stream = resource.Stream)
+            {
+                return new Cursor(stream);
+            }
         }
     }
 }

@@ -560,9 +560,10 @@ namespace Telranor.Forms
                     form.Template.Revision = revision;
                     form.Template.FormName = name;
                     form.Template.DateCreated = dateCreated;
+                    return form;
                 }
 
-            return form;
+            return null;
         }
 
         public Data LoadFormData(string formGuid)

@@ -493,10 +493,11 @@ namespace Telranor.Forms {
                     newForm.Template.Revision = revision;
                     newForm.Template.FormName = formName;
                     newForm.Template.DateCreated = dateCreated;
+                    return newForm;
                 }
             }
 
-            return newForm;
+            return null;
         }
 
         public Info.Data LoadFormData(string formGuid) {

@@ -540,6 +540,8 @@ namespace Telranor.Forms
 
         public void DeleteAllContainers()
         {
+            _batchDeleteCommand = new BatchCommand();
+
             for (int i = _canvas.Children.Count - 1; i >= 0; --i)
             {
                 ContainerControl container = _canvas.Children[i] as ContainerControl;
@@ -548,6 +550,8 @@ namespace Telranor.Forms
                     DeleteContainer(container);
                 }
             }
+
+            _undoManager.AddCommand(_batchDeleteCommand);
         }
 
         public void DeleteSelectedContainers()
@@ -1242,6 +1246,10 @@ namespace Telranor.Forms
             _isKeyboardResizing = true;
             _undoResizeTopLeftOffset.X = _undoResizeTopLeftOffset.Y = 0;
             _undoResizeBottomRightOffset.X = _undoResizeBottomRightOffset.Y = 0;
+            if (_primarySelectedContainer != null)
+            {
+                _undoInitialLineSlope = _primarySelectedContainer.LineSlope;
+            }
         }
 
         public void KeyboardResize(Directions direction, int offset)
@@ -1270,6 +1278,10 @@ namespace Telranor.Forms
             if (_isKeyboardResizing)
             {
                 _isKeyboardResizing = false;
+                if (_primarySelectedContainer == null)
+                {
+                    return;
+                }
 
                 var lineSlopeChanged = _primarySelectedContainer.LineSlope != _undoInitialLineSlope;
 
@@ -1327,7 +1339,8 @@ namespace Telranor.Forms
             {
                 bool negativeWidth = false;
                 bool negativeHeight = false;
-                LineSlopes lineSlope = LineSlopes.Falling;
+                // The Right and Bottom thumbs keep the line's slope; the corners set it.
+                LineSlopes lineSlope = container.LineSlope;
 
                 if (thumbLocation == ThumbLocations.TopLeft)
                 {

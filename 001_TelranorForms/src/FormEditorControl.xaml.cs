@@ -405,14 +405,15 @@ namespace Telranor.Forms
 
         private void _form_OnContainerGotFocus(ContainerControl container)
         {
-            if (_form.Margin.Top + container.Top + container.Height > _grid.ActualHeight)
+            // The form is scaled by the zoom, its margin is not.
+            if (_form.Margin.Top + (container.Top + container.Height) * _zoomScale > _grid.ActualHeight)
             {
-                var scrollAmount = _form.Margin.Top + container.Top + container.Height - _grid.ActualHeight;
+                var scrollAmount = _form.Margin.Top + (container.Top + container.Height) * _zoomScale - _grid.ActualHeight;
                 Scroll(Directions.Down, scrollAmount + SCROLL_INCREMENT);
             }
-            else if (_form.Margin.Top + container.Top < 0)
+            else if (_form.Margin.Top + container.Top * _zoomScale < 0)
             {
-                var scrollAmount = -(_form.Margin.Top + container.Top);
+                var scrollAmount = -(_form.Margin.Top + container.Top * _zoomScale);
                 Scroll(Directions.Up, scrollAmount + SCROLL_INCREMENT);
             }
         }

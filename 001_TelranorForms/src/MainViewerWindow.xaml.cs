@@ -841,7 +841,8 @@ namespace Telranor.Forms
 
         private bool AnotherWindowExists(string windowTitle)
         {
-            Process proc = Process.GetProcesses().FirstOrDefault(p => p.MainWindowTitle == windowTitle);
+            int currentProcessId = Process.GetCurrentProcess().Id;
+            Process proc = Process.GetProcesses().FirstOrDefault(p => p.MainWindowTitle == windowTitle && p.Id != currentProcessId);
 
             if (proc == null || proc.Id == Process.GetCurrentProcess().Id)
             {
@@ -921,7 +922,7 @@ namespace Telranor.Forms
             {
                 if (_commandArguments.EbridgeMode && _commandArguments.ReferenceId != null)
                 {
-                    CreateForwardingInfoFile(savePath, _commandArguments.ReferenceId);
+                    CreateForwardingInfoFile(_infoManager._savePath, _commandArguments.ReferenceId);
                 }
 
                 SetStatus("Form Saved", 3);
@@ -1015,6 +1016,8 @@ namespace Telranor.Forms
                         catch (Exception ex)
                         {
                             _logger.ErrorException("Error converting form to PDF", ex);
+                            // The export action then ends with exit code 1.
+                            throw;
                         }
 
                     }
@@ -1435,7 +1438,10 @@ namespace Telranor.Forms
         {
             if (msg == WM_SYSCOMMAND)
             {
-                switch (wParam.ToInt32())
+                // Windows uses the four low bits of its own commands (0xF000 and up), e.g. a title
+                // bar double-click restores with SC_RESTORE | 2; the menu's own IDs stay whole.
+                int command = wParam.ToInt32();
+                switch (command >= 0xF000 ? command & 0xFFF0 : command)
                 {
                     case _SettingsSysMenuID:
                         ShowSettings();  

@@ -867,8 +867,8 @@ END
     }
 
     /// <summary>
-    /// Unlike the overloads above, this returns a new empty Form rather than null when no template
-    /// row matches. The reader is assigned before the two Read calls. The column values are set
+    /// Like the overloads above, this returns null when no template row matches or the query
+    /// fails. The reader is assigned before the two Read calls. The column values are set
     /// afterwards, so they take precedence over anything the XML sets for id, guid, revision, name
     /// and creation date.
     /// </summary>
@@ -903,9 +903,10 @@ END
         form.Template.Revision = revision;
         form.Template.FormName = formName;
         form.Template.DateCreated = dateCreated;
+        return form;
       }
 
-      return form;
+      return null;
     }
 
     public Telranor.Forms.Info.Data LoadFormData(string formGuid)

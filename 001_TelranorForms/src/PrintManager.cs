@@ -59,8 +59,12 @@ namespace Telranor.Forms
                 printerServer = null;
             }
 
-            printDialog.PrintQueue = new PrintQueue(new PrintServer(printerServer), printerName);
-            printDialog.PrintDocument(fixedDocument.DocumentPaginator, documentName);
+            using (PrintServer printServer = new PrintServer(printerServer))
+            using (PrintQueue printQueue = new PrintQueue(printServer, printerName))
+            {
+                printDialog.PrintQueue = printQueue;
+                printDialog.PrintDocument(fixedDocument.DocumentPaginator, documentName);
+            }
         }
 
         private FixedDocument GenerateFixedDocument(PrintDialog printDialog)

@@ -320,8 +320,7 @@ namespace Telranor.Printing
         private string GetForwardingInfoPath()
         {
             string fileName = string.Format("{0}__{1}.xml", "forwarding_info", Paths.GetTimeStamp());
-            fileName = Paths.GetUniquePath(fileName);
-            return Path.Combine(GetEnetForwardingDirectory(), fileName);
+            return Paths.GetUniquePath(Path.Combine(GetEnetForwardingDirectory(), fileName));
         }
 
         private XmlDocument CreateXmlDocument()
@@ -484,6 +483,11 @@ namespace Telranor.Printing
         private bool StartPrintingForm(string sourceFormPath)
         {
             string forwardingFileName = GetFileNameEncodedForwardingOptions(sourceFormPath);
+            if (forwardingFileName == null)
+            {
+                OnStatusChanged(this, PrinterStatus.PrintError);
+                return false;
+            }
             string forwardingFilePath = Path.Combine(Paths.GetEmailFaxForwardingDirectory(), forwardingFileName);
 
             var cutePdfPrinter = new CutePdfPrinter();
@@ -503,6 +507,8 @@ namespace Telranor.Printing
             string destinations = Conversion.ListToString(_destinations, ";");
             if (destinations.Length > MAX_DESTINATION_LENGTH)
                 destinations = CreateDestinationListFile(destinations);
+            if (destinations == null)
+                return null;
 
             string timestamp = DateTime.Now.ToString("MM_dd_yy,HH_mm_ss");
 
@@ -541,12 +547,12 @@ namespace Telranor.Printing
                 }
                 catch (Exception)
                 {
-                    break;
+                    return null;
                 }
 
             } while (tryToCreate < MAX_DESTINATION_LENGTH);
 
-            return Path.GetFileName(path);
+            return tryToCreate < MAX_DESTINATION_LENGTH ? Path.GetFileName(path) : null;
         }
 
         private string GetDetails()
@@ -604,7 +610,7 @@ namespace Telranor.Printing
 
         private void _printBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            var result = e.Result as PrintResult;
+            var result = e.Error == null ? e.Result as PrintResult : new PrintResult { Result = false };
             if(FinishedPrinting != null)
                 FinishedPrinting(result);
         }
@@ -649,19 +655,27 @@ namespace Telranor.Printing
                     string originalPath = GetGdPdfPath();
                     if (SetGdPdfPath(printArgs.TargetPdfPath))
                     {
-                        var process = new Process { StartInfo = { FileName = printArgs.ProcessPath, Arguments = printArgs.ProcessArguments } };
-                        process.Start();
-
-                        if (process.WaitForExit((int)TimeSpan.FromSeconds(30).TotalMilliseconds))
+                        try
                         {
-                            result = process.ExitCode == 0;
-                        }
-                        else
-                        {
-                            result = false;
-                        }
+                            using (var process = new Process { StartInfo = { FileName = printArgs.ProcessPath, Arguments = printArgs.ProcessArguments } })
+                            {
+                                process.Start();
 
-                        SetGdPdfPath(originalPath);
+                                if (process.WaitForExit((int)TimeSpan.FromSeconds(30).TotalMilliseconds))
+                                {
+                                    result = process.ExitCode == 0;
+                                }
+                                else
+                                {
+                                    process.Kill();
+                                    result = false;
+                                }
+                            }
+                        }
+                        finally
+                        {
+                            SetGdPdfPath(originalPath);
+                        }
                     }
                 }
                 finally
@@ -682,7 +696,7 @@ namespace Telranor.Printing
                 {
                     if (key != null)
                     {
-                        filePath = key.GetValue(GD_PDF_OUTPUT_FILE_KEY) as string;
+                        filePath = key.GetValue(GD_PDF_OUTPUT_FILE_KEY) as string ?? "";
                         key.Close();
                     }
                 }
@@ -815,7 +829,7 @@ namespace Telranor.Printing
 
         private void _printBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            var result = e.Result as PrintResult;
+            var result = e.Error == null ? e.Result as PrintResult : new PrintResult { Printer = this, Result = false };
             OnStatusChanged(this, result.Result);
         }
 
@@ -827,9 +841,16 @@ namespace Telranor.Printing
 
         private bool Print(PrintArguments printArgs)
         {
-            var process = new Process { StartInfo = { FileName = printArgs.ProcessPath, Arguments = printArgs.ProcessArguments } };
-            process.Start();
-            return process.WaitForExit((int)TimeSpan.FromSeconds(30).TotalMilliseconds) && process.ExitCode == 0;
+            using (var process = new Process { StartInfo = { FileName = printArgs.ProcessPath, Arguments = printArgs.ProcessArguments } })
+            {
+                process.Start();
+                if (!process.WaitForExit((int)TimeSpan.FromSeconds(30).TotalMilliseconds))
+                {
+                    process.Kill();
+                    return false;
+                }
+                return process.ExitCode == 0;
+            }
         }
 
         private void GetPrintServerName(string printerName)

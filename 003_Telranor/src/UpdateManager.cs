@@ -153,14 +153,15 @@ namespace Telranor.UpdateManager
             // Schedule next update check
             TimeSpan nextCheckTimeSpan = new DateTime(DateTime.Now.Year,
                 DateTime.Now.Month, DateTime.Now.Day, _settings.UpdateTime.Hour,
-                _settings.UpdateTime.Minute, _settings.UpdateTime.Second) + TimeSpan.FromDays(1) + 
-                TimeSpan.FromMinutes(new Random().Next(_settings.MaxRandomMinuteDelay)) - DateTime.Now;
+                _settings.UpdateTime.Minute, _settings.UpdateTime.Second) - DateTime.Now;
 
-            // Flip time by 24 hours id update time occurs between midnight and now
+            // Flip time by 24 hours if update time occurs between midnight and now
             if (nextCheckTimeSpan.TotalMilliseconds <= 0)
             {
-                nextCheckTimeSpan = TimeSpan.FromDays(1);
+                nextCheckTimeSpan += TimeSpan.FromDays(1);
             }
+            // The random delay comes after the flip, so a check just run at today's time is not run again today.
+            nextCheckTimeSpan += TimeSpan.FromMinutes(new Random().Next(_settings.MaxRandomMinuteDelay));
 
             OnUpdateLogEvent("Next update check scheduled for: " + (DateTime.Now + nextCheckTimeSpan).ToString());
             _updateCheckTimer.Interval = nextCheckTimeSpan.TotalMilliseconds;
@@ -408,11 +409,13 @@ namespace Telranor.UpdateManager
 
                 OnUpdateLogEvent("Command Line: " + logCommandLine);
 
-                Process P = Process.Start(Info);
-                P.WaitForExit();
-                UpdateCheckResult result = (UpdateCheckResult)P.ExitCode;
-                LogUpdateCheckResult(result);
-                return result;
+                using (Process P = Process.Start(Info))
+                {
+                    P.WaitForExit();
+                    UpdateCheckResult result = (UpdateCheckResult)P.ExitCode;
+                    LogUpdateCheckResult(result);
+                    return result;
+                }
             }
             catch (Exception e)
             {

@@ -25,9 +25,10 @@ namespace FormViewerInstaller.CustomActions
 
             var di = new DirectoryInfo(path);
             var security = di.GetAccessControl();
+            // Users may read, write and delete the viewer's files, not take them over or change who may.
             var rule = new FileSystemAccessRule(
-                new SecurityIdentifier(WellKnownSidType.WorldSid, null),
-                FileSystemRights.FullControl,
+                new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
+                FileSystemRights.Modify,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None,
                 AccessControlType.Allow);

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
 using Telranor.Printing;
 using Telranor.Printing.Printers;
 using Xunit;
@@ -68,6 +71,11 @@ namespace Telranor.Tests
                 string timeStamp = DateTime.Now.AddSeconds(second).ToString("yyyy_MM_dd__HH_mm_ss");
                 File.WriteAllText(Path.Combine(enetDirectory, $"forwarding_info__{timeStamp}.xml"), "<waiting/>");
             }
+            // The GD PDF key is there but holds no output file yet: it is left so after the jobs.
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(GD_PDF_KEY))
+            {
+                key.DeleteValue("OutputFile", false);
+            }
             PrinterLibrary library = LoadLibrary(Printer(1, "WINDOWS_PRINTER", 0, ""), Printer(2, "GD_PDF_PRINTER", 1, pdfPath),
                 Printer(3, "GD_EMAIL_PRINTER", -1, "a@x.org"), Printer(4, "GD_FAX_PRINTER", 2, "555-1234"),
                 Printer(5, "ENET_PRINTER", -1, "clinic"), Printer(8, "ENET_PRINTER", -1, "ward"), Group(9, 3, 5, 8),
@@ -88,20 +96,34 @@ namespace Telranor.Tests
             Assert.Equal(new[] { "clinic", "ward" }, enetJobs.Keys.OrderBy(destination => destination));
             Assert.Equal(new[] { "Report (1).pdf", "Report.pdf" }, enetJobs.Values.Select(Path.GetFileName).OrderBy(name => name));
             Assert.All(enetJobs.Values, pdf => Assert.True(File.Exists(pdf)));
+            Assert.Equal("", GdPdfOutputFile());
         }
 
         [Fact]
-        public void OpEmailPrinterLeavesPdfAndTaskFileWhenOpIsInstalled()
+        public void OpEmailPrinterLeavesPdfAndTaskFileForEachFormWhenOpIsInstalled()
         {
             Directory.CreateDirectory(Paths.GetOpDirectory());
-            PrinterLibrary library = LoadLibrary(Printer(3, "GD_EMAIL_PRINTER", 0, "a@x.org"));
+            string otherFormPath = Path.Combine(_tempDirectory, "Other.gdf");
+            File.WriteAllText(otherFormPath, "form");
+            IPrinter printer = LoadLibrary(Printer(3, "GD_EMAIL_PRINTER", 0, "a@x.org")).Printers[0];
 
-            Assert.Equal(PrinterStatus.PrintSuccess, Print(library, _formPath));
+            // The second form is sent while the first is still printing.
+            Assert.True(printer.StartPrinting(_formPath, "tester", "Report"));
+            Assert.True(printer.StartPrinting(otherFormPath, "tester", "Other"));
 
-            string pdf = Assert.Single(Directory.GetFiles(Paths.GetOpTaskDropDirectory(), "*.pdf"));
-            string task = File.ReadAllText(Assert.Single(Directory.GetFiles(Paths.GetOpTaskDropDirectory(), "task_*.json")));
-            Assert.Contains(Path.GetFileName(pdf), task);
-            Assert.Contains("\"a@x.org\"", task);
+            string[] taskPaths = new string[0];
+            for (int wait = 0; wait < 600 && taskPaths.Length < 2; wait++)
+            {
+                Thread.Sleep(100);
+                taskPaths = Directory.GetFiles(Paths.GetOpTaskDropDirectory(), "task_*.json");
+            }
+            // Each task names its own form's PDF.
+            var emails = taskPaths
+                .Select(path => JObject.Parse(File.ReadAllText(path))["createEmail"]).ToDictionary(email => (string)email["subject"]);
+            Assert.Equal(new[] { "Other", "Report" }, emails.Keys.OrderBy(subject => subject));
+            Assert.All(emails, email => Assert.Equal(email.Key + ".pdf", (string)email.Value["attachments"][0]["originalFileName"]));
+            Assert.Equal(2, emails.Values.Select(email => (string)email["attachments"][0]["path"]).Where(File.Exists).Distinct().Count());
+            Assert.All(emails.Values, email => Assert.Equal("a@x.org", (string)Assert.Single(email["to"])));
         }
 
         [Fact]
@@ -113,6 +135,21 @@ namespace Telranor.Tests
             // The viewer cannot open a form that does not exist and exits 1.
             Assert.Equal(PrinterStatus.PrintError, Print(library, Path.Combine(_tempDirectory, "Missing.gdf")));
             Assert.False(File.Exists(pdfPath));
+
+            // Without the viewer no job can start; the GD PDF output file is put back all the same.
+            File.Delete(Paths.GetFormViewerExePath().Replace('\\', '/'));
+            Assert.Equal(PrinterStatus.PrintError, Print(LoadLibrary(Printer(1, "WINDOWS_PRINTER", 0, ""), Printer(2, "GD_PDF_PRINTER", 1, pdfPath)), _formPath));
+            Assert.Equal("", GdPdfOutputFile());
+        }
+
+        private const string GD_PDF_KEY = @"Software\GD PDF";
+
+        private static string GdPdfOutputFile()
+        {
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(GD_PDF_KEY))
+            {
+                return key.GetValue("OutputFile") as string;
+            }
         }
 
         private static PrinterStatus Print(PrinterLibrary library, string formPath)

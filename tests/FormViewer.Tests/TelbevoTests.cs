@@ -36,7 +36,11 @@ namespace Telranor.Tests
             string first = WriteFormFile(new byte[] { 1, 2, 3 });
             string second = WriteFormFile(new byte[] { 4, 5, 0, 6 });
             Assert.True(manager.SaveForm(first));
-            Assert.True(manager.SaveForm(second));
+            // A form file that another program holds open for reading is uploaded all the same.
+            using (new FileStream(second, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Assert.True(manager.SaveForm(second));
+            }
 
             var formInfos = manager.GetFormInfos(60).Result;
             Assert.Equal(Path.GetFileNameWithoutExtension(second), formInfos[0].FormName);

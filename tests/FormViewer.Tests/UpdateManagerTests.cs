@@ -58,6 +58,23 @@ namespace Telranor.Tests
             Assert.DoesNotContain(log, message => message.StartsWith("Checking for updates"));
         }
 
+        [Fact]
+        public void AnUpdateTimeLaterTodayIsScheduledForToday()
+        {
+            IUpdateManager updateManager = new Telranor.UpdateManager.UpdateManager();
+            var log = new List<string>();
+            updateManager.UpdateLogEvent += (sender, e) => log.Add(e.Message);
+            updateManager.SetRandomMinuteDelay(1);
+
+            // Past midnight the flip makes it tomorrow's, still five minutes away.
+            updateManager.SetUpdateTime(DateTime.Now.AddMinutes(5));
+            updateManager.Stop();
+
+            const string scheduled = "Next update check scheduled for: ";
+            TimeSpan wait = DateTime.Parse(log.Find(message => message.StartsWith(scheduled)).Substring(scheduled.Length)) - DateTime.Now;
+            Assert.InRange(wait.TotalMinutes, 4, 6);
+        }
+
         private string WriteSettings(string updateOnStartup)
         {
             File.WriteAllText(_settingsPath, "<update_settings><enable_updates>NO</enable_updates>" +

@@ -69,6 +69,11 @@ namespace Telranor.Forms.Format
             XDocument xDocument = await LoadFile();
             if (xDocument == null)
             {
+                // A file that is there but cannot be read is not replaced, so no stored sequence is lost.
+                if (File.Exists(_xmlPath))
+                {
+                    return false;
+                }
                 string directoryName = Path.GetDirectoryName(_xmlPath);
                 if (!Directory.Exists(directoryName))
                 {

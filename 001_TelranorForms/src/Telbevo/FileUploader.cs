@@ -38,7 +38,7 @@ namespace Telranor.Forms.Telbevo
             {
                 using (MultipartFormDataContent form = new MultipartFormDataContent())
                 {
-                    using (FileStream fileStream = File.Open(filePath, FileMode.Open))
+                    using (FileStream fileStream = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         byte[] fileBytes = new byte[fileStream.Length];
                         await fileStream.ReadAsync(fileBytes, 0, (int)fileStream.Length);

@@ -168,7 +168,10 @@ namespace Telranor.Forms.Telbevo
                 {
                     formFileName = $"form_{formId}";
                 }
-                formFileName += ".gdf";
+                if (!formFileName.EndsWith(".gdf", StringComparison.OrdinalIgnoreCase))
+                {
+                    formFileName += ".gdf";
+                }
 
                 string tempPath = Path.Combine(Paths.GetTempDirectory(), formFileName);
 

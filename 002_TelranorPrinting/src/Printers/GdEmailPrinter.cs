@@ -98,6 +98,12 @@ namespace Telranor.Printing.Printers
         private bool StartPrintingForm(string sourceFormPath)
         {
             var fileToForward = GetFileNameEncodedForwardingOptions(sourceFormPath);
+            // No file name when the long destination list could not be written.
+            if (fileToForward == null)
+            {
+                OnStatusChanged(this, PrinterStatus.PrintError);
+                return false;
+            }
             var fullPath = Path.Combine(Paths.GetEmailFaxForwardingDirectory(), fileToForward);
 
             var cutePdfPrinter = new CutePdfPrinter();
@@ -121,6 +127,10 @@ namespace Telranor.Printing.Printers
             if (destinations.Length > MAX_DESTINATION_LENGTH)
             {
                 destinations = CreateDestinationListFile(destinations);
+                if (destinations == null)
+                {
+                    return null;
+                }
             }
 
             var timeStamp = DateTime.Now.ToString("MM_dd_yy,HH_mm_ss");
@@ -139,7 +149,7 @@ namespace Telranor.Printing.Printers
             int attempt = 0;
 
             // An IOException, such as CreateNew meeting an existing file, triggers another pass
-            // with a fresh unique path; any other exception ends the loop.
+            // with a fresh unique path; any other exception gives up.
             do
             {
                 try
@@ -161,13 +171,13 @@ namespace Telranor.Printing.Printers
                 }
                 catch (Exception)
                 {
-                    break;
+                    return null;
                 }
             } while (attempt < MAX_DESTINATION_LENGTH);
 
             // Only the bare name is returned, so it is meant to be looked up in the same
-            // forwarding folder.
-            return Path.GetFileName(fileFullPath);
+            // forwarding folder; null when the list could not be written.
+            return attempt < MAX_DESTINATION_LENGTH ? Path.GetFileName(fileFullPath) : null;
         }
 
         private string GetDetails()

@@ -147,27 +147,39 @@ namespace Telranor.Printing.Printers
             _formPdfPath = Path.Combine(targetPdfDirectory, Guid.NewGuid().ToString() + ".pdf");
 
             Misc.CutePdfPrinter cutePdfPrinter = new Misc.CutePdfPrinter();
-            cutePdfPrinter.FinishedPrinting += cutePdfPrinter_FinishedPrinting;
+            // The job keeps its own values, since the next form printed here sets the fields anew
+            // before this one has finished.
+            string formPdfPath = _formPdfPath, originalFormFileName = _originalFormFileName, createdBy = _createdBy, documentName = _documentName;
+            cutePdfPrinter.FinishedPrinting += printResult => cutePdfPrinter_FinishedPrinting(printResult, formPdfPath, originalFormFileName, createdBy, documentName);
             _logger.Info("Printing pdf file using GdPdfPrinter: " + _formPdfPath);
             return cutePdfPrinter.StartPrintingFormToPdf(sourceFormPath, _formPdfPath);
         }
 
         /// <summary>
         /// The task file is written only after the PDF appears. If it never does, the status still
-        /// follows printResult even though no task was created.
+        /// follows printResult even though no task was created. A task file that cannot be written
+        /// gives PrintError.
         /// </summary>
-        private async void cutePdfPrinter_FinishedPrinting(Misc.CutePdfPrinter.PrintResult printResult)
+        private async void cutePdfPrinter_FinishedPrinting(Misc.CutePdfPrinter.PrintResult printResult, string formPdfPath, string originalFormFileName, string createdBy, string documentName)
         {
             if (printResult.Result)
             {
-                if (await WaitForFileCreationAsync(_formPdfPath, 10))
+                if (await WaitForFileCreationAsync(formPdfPath, 10))
                 {
-                    _logger.Info("Found pdf file printed using GdPdfPrinter: " + _formPdfPath);
-                    CreateOpTaskDropFile();
+                    _logger.Info("Found pdf file printed using GdPdfPrinter: " + formPdfPath);
+                    try
+                    {
+                        CreateOpTaskDropFile(formPdfPath, originalFormFileName, createdBy, documentName);
+                    }
+                    catch (Exception e)
+                    {
+                        _logger.ErrorException("Could not create OpTaskFile for " + formPdfPath, e);
+                        printResult.Result = false;
+                    }
                 }
                 else
                 {
-                    _logger.Error("Could not find pdf file printed using GdPdfPrinter: " + _formPdfPath);
+                    _logger.Error("Could not find pdf file printed using GdPdfPrinter: " + formPdfPath);
                 }
             }
 
@@ -179,7 +191,7 @@ namespace Telranor.Printing.Printers
         /// </summary>
         private async Task<bool> WaitForFileCreationAsync(string filePath, int timeoutInSeconds)
         {
-            _logger.Info("Looking for pdf file printed using GdPdfPrinter: " + _formPdfPath);
+            _logger.Info("Looking for pdf file printed using GdPdfPrinter: " + filePath);
             int retries = timeoutInSeconds;
             while (retries > 0)
             {
@@ -209,7 +221,7 @@ namespace Telranor.Printing.Printers
             return Conversion.ListToString(_destinations);
         }
 
-        private void CreateOpTaskDropFile()
+        private void CreateOpTaskDropFile(string formPdfPath, string originalFormFileName, string createdBy, string documentName)
         {
             string guid = Guid.NewGuid().ToString();
 
@@ -217,20 +229,20 @@ namespace Telranor.Printing.Printers
             {
                 Guid = guid,
                 CreatedTime = DateTime.UtcNow,
-                CreatedBy = _createdBy,
+                CreatedBy = createdBy,
                 CreateEmail = new CreateEmail
                 {
                     To = _destinations,
                     Cc = null,
                     Bcc = null,
-                    Subject = _documentName ?? "Form",
+                    Subject = documentName ?? "Form",
                     Body = null,
                     Attachments = new List<Attachment>
                     {
                         new Attachment
                         {
-                            Path = _formPdfPath,
-                            OriginalFileName = _originalFormFileName,
+                            Path = formPdfPath,
+                            OriginalFileName = originalFormFileName,
                             AutoDelete = true
                         }
                     },

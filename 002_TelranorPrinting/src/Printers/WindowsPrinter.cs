@@ -137,25 +137,30 @@ namespace Telranor.Printing.Printers
         private void _printBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // The status is set in the completed handler, so listeners hear about it only after
-            // the viewer process has ended or timed out.
-            PrintResult printResult = e.Result as PrintResult;
+            // the viewer process has ended or timed out. A worker that threw counts as failed.
+            PrintResult printResult = e.Error == null ? e.Result as PrintResult : new PrintResult { Printer = this, Result = false };
             OnStatusChanged(this, printResult.Result);
         }
 
         private bool Print(PrintArguments printArgs)
         {
             bool result = false;
-            Process process = new Process();
-
-            process.StartInfo.FileName = printArgs.ProcessPath;
-            process.StartInfo.Arguments = printArgs.ProcessArguments;
-            process.Start();
-
-            // Waits up to 30 s; a viewer still running after that counts as failure, and only exit
-            // code 0 counts as success.
-            if (process.WaitForExit((int)TimeSpan.FromSeconds(30).TotalMilliseconds))
+            using (Process process = new Process())
             {
-                result = (process.ExitCode == 0);
+                process.StartInfo.FileName = printArgs.ProcessPath;
+                process.StartInfo.Arguments = printArgs.ProcessArguments;
+                process.Start();
+
+                // Waits up to 30 s; a viewer still running after that is stopped and counts as
+                // failure, and only exit code 0 counts as success.
+                if (process.WaitForExit((int)TimeSpan.FromSeconds(30).TotalMilliseconds))
+                {
+                    result = (process.ExitCode == 0);
+                }
+                else
+                {
+                    process.Kill();
+                }
             }
 
             return result;

@@ -87,7 +87,8 @@ namespace Telranor.Printing.Printers.Misc
 
         private void _printBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            var printResult = e.Result as PrintResult;
+            // A worker that threw gives no result: the job counts as failed.
+            var printResult = e.Error == null ? e.Result as PrintResult : new PrintResult { Result = false };
 
             if (FinishedPrinting != null)
             {
@@ -135,24 +136,33 @@ namespace Telranor.Printing.Printers.Misc
                     // result stays false.
                     if (SetGdPdfPath(printArgs.TargetPdfPath))
                     {
-                        var process = new Process();
-
-                        process.StartInfo.FileName = printArgs.ProcessPath;
-                        process.StartInfo.Arguments = printArgs.ProcessArguments;
-                        process.Start();
-
-                        if (process.WaitForExit((int)TimeSpan.FromSeconds(30).TotalMilliseconds))
+                        try
                         {
-                            result = (process.ExitCode == 0);
+                            using (var process = new Process())
+                            {
+                                process.StartInfo.FileName = printArgs.ProcessPath;
+                                process.StartInfo.Arguments = printArgs.ProcessArguments;
+                                process.Start();
+
+                                if (process.WaitForExit((int)TimeSpan.FromSeconds(30).TotalMilliseconds))
+                                {
+                                    result = (process.ExitCode == 0);
+                                }
+                                else
+                                {
+                                    // Stopped before the path is restored, so it cannot print
+                                    // to another job's path.
+                                    process.Kill();
+                                    result = false;
+                                }
+                            }
                         }
-                        else
+                        finally
                         {
-                            result = false;
+                            // Runs only when the new path was set, and still under the lock, so no
+                            // other job's value is overwritten.
+                            SetGdPdfPath(oldGdPdfPath);
                         }
-                        
-                        // Runs only when the new path was set, and still under the lock, so no
-                        // other job's value is overwritten.
-                        SetGdPdfPath(oldGdPdfPath);
                     }
                 }
                 finally
@@ -170,7 +180,7 @@ namespace Telranor.Printing.Printers.Misc
         private const string GD_PDF_KEY_PATH = "Software\\\\GD PDF";
         private const string GD_PDF_OUTPUT_FILE_KEY = "OutputFile";
         /// <summary>
-        /// Any registry error is swallowed and yields an empty string.
+        /// Any registry error, or a missing value, is swallowed and yields an empty string.
         /// </summary>
         private string GetGdPdfPath()
         {
@@ -180,7 +190,7 @@ namespace Telranor.Printing.Printers.Misc
                 var key = Registry.CurrentUser.OpenSubKey(GD_PDF_KEY_PATH);
                 if (key != null)
                 {
-                    result = key.GetValue(GD_PDF_OUTPUT_FILE_KEY) as string;
+                    result = key.GetValue(GD_PDF_OUTPUT_FILE_KEY) as string ?? "";
                     key.Close();
                 }
             }
