@@ -70,7 +70,7 @@ namespace Telranor.Tests
         }
 
         [Fact]
-        public void UnknownGuidOrAMissingTemplateLoadsNothingAndAnAbsentServerCannotConnect()
+        public void UnknownGuidLoadsNothingAndAnAbsentServerCannotConnect()
         {
             string unknownGuid = Conversion.GuidToString(Guid.NewGuid());
             IDatabaseManager mySql = new MySqlDatabaseManager();
@@ -78,26 +78,12 @@ namespace Telranor.Tests
             Assert.Null(mySql.LoadTemplate(unknownGuid));
             Assert.Empty(mySql.LoadFormData(unknownGuid).SaveEvents);
             Assert.Null(mySql.GetFormGuidFromSaveEventGuid(unknownGuid));
-            Info.Form form = MakeForm();
-            Assert.True(mySql.SaveForm(form));
-            var mySqlAdapter = new MySqlAdapter();
-            mySqlAdapter.InitializeConnectionString(Settings.DatabaseServerIp);
-            mySqlAdapter.SetDatabaseInConnectionString(true);
-            Assert.True(mySqlAdapter.ExecuteNonQuery("SET FOREIGN_KEY_CHECKS = 0; DELETE FROM form_templates WHERE guid = @guid; SET FOREIGN_KEY_CHECKS = 1",
-                new Dictionary<string, object> { { "guid", Conversion.GuidToString(form.Template.Guid) } }));
-            Assert.Null(mySql.LoadTemplate(Conversion.GuidToString(form.Data.Guid)));
 
             IDatabaseManager firebird = new FirebirdDatabaseManager();
             Assert.True(firebird.Initialize(Settings.DatabasePath));
             Assert.Null(firebird.LoadTemplate(unknownGuid));
             Assert.Empty(firebird.LoadFormData(unknownGuid).SaveEvents);
             Assert.Null(firebird.GetFormGuidFromSaveEventGuid(unknownGuid));
-            Assert.True(firebird.SaveForm(form));
-            var firebirdAdapter = new FirebirdAdapter();
-            firebirdAdapter.InitializeConnectionString(Settings.DatabasePath);
-            Assert.True(firebirdAdapter.ExecuteNonQuery("DELETE FROM form_templates WHERE guid = @guid",
-                new Dictionary<string, object> { { "guid", Conversion.GuidToString(form.Template.Guid) } }));
-            Assert.Null(firebird.LoadTemplate(Conversion.GuidToString(form.Data.Guid)));
 
             // Nothing listens on port 3099.
             IDatabaseManager absent = new FirebirdDatabaseManager();

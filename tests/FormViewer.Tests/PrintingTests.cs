@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
-using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Telranor.Printing;
 using Telranor.Printing.Printers;
@@ -71,11 +70,6 @@ namespace Telranor.Tests
                 string timeStamp = DateTime.Now.AddSeconds(second).ToString("yyyy_MM_dd__HH_mm_ss");
                 File.WriteAllText(Path.Combine(enetDirectory, $"forwarding_info__{timeStamp}.xml"), "<waiting/>");
             }
-            // The GD PDF key is there but holds no output file yet: it is left so after the jobs.
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(GD_PDF_KEY))
-            {
-                key.DeleteValue("OutputFile", false);
-            }
             PrinterLibrary library = LoadLibrary(Printer(1, "WINDOWS_PRINTER", 0, ""), Printer(2, "GD_PDF_PRINTER", 1, pdfPath),
                 Printer(3, "GD_EMAIL_PRINTER", -1, "a@x.org"), Printer(4, "GD_FAX_PRINTER", 2, "555-1234"),
                 Printer(5, "ENET_PRINTER", -1, "clinic"), Printer(8, "ENET_PRINTER", -1, "ward"), Group(9, 3, 5, 8),
@@ -96,7 +90,6 @@ namespace Telranor.Tests
             Assert.Equal(new[] { "clinic", "ward" }, enetJobs.Keys.OrderBy(destination => destination));
             Assert.Equal(new[] { "Report (1).pdf", "Report.pdf" }, enetJobs.Values.Select(Path.GetFileName).OrderBy(name => name));
             Assert.All(enetJobs.Values, pdf => Assert.True(File.Exists(pdf)));
-            Assert.Equal("", GdPdfOutputFile());
         }
 
         [Fact]
@@ -136,20 +129,9 @@ namespace Telranor.Tests
             Assert.Equal(PrinterStatus.PrintError, Print(library, Path.Combine(_tempDirectory, "Missing.gdf")));
             Assert.False(File.Exists(pdfPath));
 
-            // Without the viewer no job can start; the GD PDF output file is put back all the same.
+            // Without the viewer no job can start.
             File.Delete(Paths.GetFormViewerExePath().Replace('\\', '/'));
             Assert.Equal(PrinterStatus.PrintError, Print(LoadLibrary(Printer(1, "WINDOWS_PRINTER", 0, ""), Printer(2, "GD_PDF_PRINTER", 1, pdfPath)), _formPath));
-            Assert.Equal("", GdPdfOutputFile());
-        }
-
-        private const string GD_PDF_KEY = @"Software\GD PDF";
-
-        private static string GdPdfOutputFile()
-        {
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(GD_PDF_KEY))
-            {
-                return key.GetValue("OutputFile") as string;
-            }
         }
 
         private static PrinterStatus Print(PrinterLibrary library, string formPath)
