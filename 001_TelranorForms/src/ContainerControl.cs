@@ -36,7 +36,7 @@ namespace Telranor.Forms
 		public event ContainerHandler OnSelectionStateChanged;
 		public event ContainerHandler OnBringToFront;
 		public event ContainerHandler OnSendToBack;
-		public event ContainerHandler OnContaierGotFocus;
+		public event ContainerHandler OnContainerGotFocus;
 		public event IsDirtyHandler OnContainerIsDirty;
 
 		private readonly FormControl _form;
@@ -329,7 +329,7 @@ namespace Telranor.Forms
 		{
 			if ((bool)e.NewValue)
 			{
-				OnContaierGotFocus?.Invoke(this);
+				OnContainerGotFocus?.Invoke(this);
 			}
 		}
 

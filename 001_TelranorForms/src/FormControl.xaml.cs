@@ -59,7 +59,7 @@ namespace Telranor.Forms
         private Rect                            _dragStartPrimaryContainerRect;
 
         private bool                            _isDraggingSelectionRectangle   = false;
-        private bool                            _exceededMinimunDragDistance    = false;
+        private bool                            _exceededMinimumDragDistance    = false;
 
         private Vector                          _undoMouseDragOffset;           // Accumulated offset of primary container during dragging
         private Vector                          _undoKeyboardDragOffset;        // Accumulated offset of primary container during dragging
@@ -192,7 +192,7 @@ namespace Telranor.Forms
 
         public PageControl AddPage()
         {
-            return AddPage(new Size(768, 1008));
+            return AddPage(new Size(Defaults.PAGE_WIDTH, Defaults.PAGE_HEIGHT));
         }
 
         public PageControl AddPage(Size pageSize)
@@ -333,9 +333,7 @@ namespace Telranor.Forms
             double width  = control.Width;
             double height = control.Height;
 
-            Rect boundingRect = new Rect(left, top, width, height);
-
-            return boundingRect;
+            return new Rect(left, top, width, height);
         }
 
         #endregion
@@ -844,7 +842,7 @@ namespace Telranor.Forms
             }
 
             // (B) Check to see if a thumb was clicked
-            _draggedThumb = IsAThumb(e.OriginalSource as UIElement);
+            _draggedThumb = FindResizeThumb(e.OriginalSource as UIElement);
             if (_draggedThumb != null)
             {
                 _isDraggingThumb = true;
@@ -936,7 +934,7 @@ namespace Telranor.Forms
 
         private void _canvas_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            _exceededMinimunDragDistance = false;
+            _exceededMinimumDragDistance = false;
             StopDraggingContainer();
             StopDraggingThumb();
             StopDraggingSelectionRectangle();
@@ -1041,7 +1039,7 @@ namespace Telranor.Forms
 
         private bool ExceededMinimumDragDistance(Point mousePosition)
         {
-            if (!_exceededMinimunDragDistance)
+            if (!_exceededMinimumDragDistance)
             {
                 Vector dragDistance = mousePosition - _dragStartMousePosition;
                 if
@@ -1050,10 +1048,10 @@ namespace Telranor.Forms
                     (Math.Abs(dragDistance.Y) > SystemParameters.MinimumVerticalDragDistance)
                 )
                 {
-                    _exceededMinimunDragDistance = true;
+                    _exceededMinimumDragDistance = true;
                 }
             }
-            return _exceededMinimunDragDistance;
+            return _exceededMinimumDragDistance;
         }
 
         #endregion
@@ -1220,7 +1218,7 @@ namespace Telranor.Forms
             return y;
         }
 
-        private Thumb IsAThumb(UIElement element)
+        private Thumb FindResizeThumb(UIElement element)
         {
             while (element != null)
             {
@@ -1259,8 +1257,7 @@ namespace Telranor.Forms
                 return;
             }
 
-            var rect = _primarySelectedContainer.BoundingRect;
-            _dragStartPrimaryContainerRect = rect;
+            _dragStartPrimaryContainerRect = _primarySelectedContainer.BoundingRect;
 
             switch (direction)
             {
@@ -1362,7 +1359,7 @@ namespace Telranor.Forms
                         newHeight = -newHeight;
                     }
 
-                    lineSlope = (negativeWidth ^ negativeHeight) == true ? LineSlopes.Falling : LineSlopes.Rising;
+                    lineSlope = (negativeWidth ^ negativeHeight) ? LineSlopes.Falling : LineSlopes.Rising;
                 }
                 if (thumbLocation == ThumbLocations.TopRight)
                 {
@@ -1383,7 +1380,7 @@ namespace Telranor.Forms
                         newHeight = -newHeight;
                     }
 
-                    lineSlope = (negativeWidth ^ negativeHeight) == true ? LineSlopes.Rising : LineSlopes.Falling;
+                    lineSlope = (negativeWidth ^ negativeHeight) ? LineSlopes.Rising : LineSlopes.Falling;
                 }
                 else if (thumbLocation == ThumbLocations.BottomRight)
                 {
@@ -1424,7 +1421,7 @@ namespace Telranor.Forms
                         newHeight = -newHeight;
                     }
 
-                    lineSlope = (negativeWidth ^ negativeHeight) == true ? LineSlopes.Rising : LineSlopes.Falling;
+                    lineSlope = (negativeWidth ^ negativeHeight) ? LineSlopes.Rising : LineSlopes.Falling;
                 }
 
                 if (thumbLocation == ThumbLocations.Right)
@@ -2000,7 +1997,7 @@ namespace Telranor.Forms
                     if (containerControl != null)
                     {
                         containerControl.OnContainerIsDirty += containerControl_OnContainerIsDirty;
-                        containerControl.OnContaierGotFocus += containerControl_OnContaierGotFocus;
+                        containerControl.OnContainerGotFocus += containerControl_OnContainerGotFocus;
 
                         containerControl.Top += pageControl.Top;
                         AddContainer(containerControl);
@@ -2018,7 +2015,7 @@ namespace Telranor.Forms
 
         public event ContainerHandler OnContainerGotFocus;
 
-        private void containerControl_OnContaierGotFocus(ContainerControl container)
+        private void containerControl_OnContainerGotFocus(ContainerControl container)
         {
             if (OnContainerGotFocus != null)
             {

@@ -32,10 +32,10 @@ namespace Telranor.Forms
     public LoadingStatusWindow()
     {
       this.InitializeComponent();
-      this.Closed += LoadingFormWindow_Closed;
+      this.Closed += LoadingStatusWindow_Closed;
     }
 
-    void LoadingFormWindow_Closed(object sender, System.EventArgs e)
+    void LoadingStatusWindow_Closed(object sender, System.EventArgs e)
     {
       _isClosed = true;
     }

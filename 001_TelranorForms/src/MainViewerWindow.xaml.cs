@@ -54,7 +54,7 @@ namespace Telranor.Forms
         private PrintStatusWindow _printStatusWindow;
 
         private DispatcherTimer _passwordTimer;
-        private bool _hasUserEneteredPasswordRecently;
+        private bool _hasUserEnteredPasswordRecently;
         private DispatcherTimer _savedStatusTimer;
 
         public const Int32 WM_SYSCOMMAND = 0x112;
@@ -240,11 +240,11 @@ namespace Telranor.Forms
                 {
                     _openRecentButton.Visibility = Visibility.Hidden;
                 }
-                _saveButton.ToolTip = ("Save & Close... (Ctrl+S)");
+                _saveButton.ToolTip = "Save & Close... (Ctrl+S)";
                 _saveButtonTextBlock.Text += " & Close";
                 _closeButtonTextBlock.Text = "Close Form";
                 _printButtonTextBlock.Text += " & Close";
-                _printButton.ToolTip = ("Print/Forward & Close... (Ctrl+P)");
+                _printButton.ToolTip = "Print/Forward & Close... (Ctrl+P)";
                 _statusBar.Visibility = Visibility.Hidden;
                 _instantRecall.Visibility = Settings.ShowInstantRecallButton ? Visibility.Visible : Visibility.Collapsed;
                 _instantRecallSeparator.Visibility = Settings.ShowInstantRecallButton ? Visibility.Visible : Visibility.Collapsed;
@@ -573,8 +573,7 @@ namespace Telranor.Forms
 
         private int GetInstanceCount()
         {
-            int count = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location)).Count();
-            return count;
+            return Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location)).Count();
         }
 
         private void DeleteOldFiles(string directoryPath, TimeSpan timeToKeepFiles)
@@ -584,11 +583,11 @@ namespace Telranor.Forms
             {
                 try
                 {
-                    DateTime creationTimeUtc = File.GetCreationTime(fi.FullName);
-                    _logger.Info($"Temp file ({fi.FullName}) was created on: {creationTimeUtc}");
+                    DateTime creationTime = File.GetCreationTime(fi.FullName);
+                    _logger.Info($"Temp file ({fi.FullName}) was created on: {creationTime}");
 
-                    DateTime lastWriteTimeUtc = File.GetLastWriteTime(fi.FullName);
-                    _logger.Info($"Temp file ({fi.FullName}) was modified on: {lastWriteTimeUtc}");
+                    DateTime lastWriteTime = File.GetLastWriteTime(fi.FullName);
+                    _logger.Info($"Temp file ({fi.FullName}) was modified on: {lastWriteTime}");
 
                     if (_commandArguments.Action == CommandAction.Print && _commandArguments.FilePath == fi.FullName)
                     {
@@ -596,7 +595,7 @@ namespace Telranor.Forms
                         continue;
                     }
 
-                    if (DateTime.Now - creationTimeUtc > timeToKeepFiles)
+                    if (DateTime.Now - creationTime > timeToKeepFiles)
                     {
                         _logger.Info("Deleting temp file: " + fi.FullName);
                         fi.Delete();
@@ -769,10 +768,10 @@ namespace Telranor.Forms
                 recentFormsWindow.WindowStartupLocation = WindowStartupLocation.CenterOwner;
                 if (recentFormsWindow.ShowDialog() == true && recentFormsWindow.SelectedForm != null)
                 {
-                    string fileId = await _databaseManager.DownloadFormFile(recentFormsWindow.SelectedForm.Id);
-                    if (!String.IsNullOrEmpty(fileId))
+                    string filePath = await _databaseManager.DownloadFormFile(recentFormsWindow.SelectedForm.Id);
+                    if (!String.IsNullOrEmpty(filePath))
                     {
-                        OpenFile(fileId);
+                        OpenFile(filePath);
                     }
                 }
             }
@@ -991,7 +990,7 @@ namespace Telranor.Forms
             }
         }
 
-        private void SaveToPdf(string pfdPath)
+        private void SaveToPdf(string pdfPath)
         {
             //Create a memory stream to store the XPS file (implies .NET 3.5 or Higher)
             using (MemoryStream ms = new MemoryStream())
@@ -1011,7 +1010,7 @@ namespace Telranor.Forms
                             pkg.Close();
 
                             //Convert the XPS document in the memory stream into the output PDF
-                            PdfSharp.Xps.XpsConverter.Convert(PdfSharp.Xps.XpsModel.XpsDocument.Open(ms), pfdPath, 0);
+                            PdfSharp.Xps.XpsConverter.Convert(PdfSharp.Xps.XpsModel.XpsDocument.Open(ms), pdfPath, 0);
                         }
                         catch (Exception ex)
                         {
@@ -1341,7 +1340,7 @@ namespace Telranor.Forms
 
         private void ShowSettings()
         {
-            if (String.IsNullOrEmpty(Settings.SettingsPassword) || _hasUserEneteredPasswordRecently || PromptForSettingsPassword())
+            if (String.IsNullOrEmpty(Settings.SettingsPassword) || _hasUserEnteredPasswordRecently || PromptForSettingsPassword())
             {
                 new SettingsWindow(_commandArguments) {Owner = this}.Show();
             }
@@ -1351,7 +1350,7 @@ namespace Telranor.Forms
         {
             if (PromptForPassword("Enter settings password:", Settings.SettingsPassword))
             {
-                _hasUserEneteredPasswordRecently = true;
+                _hasUserEnteredPasswordRecently = true;
 
                 if (_passwordTimer == null)
                 {
@@ -1369,7 +1368,7 @@ namespace Telranor.Forms
         private void _passwordTimer_Tick(object sender, EventArgs e)
         {
             _passwordTimer.Stop();
-            _hasUserEneteredPasswordRecently = false;
+            _hasUserEnteredPasswordRecently = false;
         }
 
         private bool PromptForPassword(string prompt, string password)
@@ -1431,7 +1430,7 @@ namespace Telranor.Forms
         protected override void OnSourceInitialized(EventArgs e)
         {
             base.OnSourceInitialized(e);            
-            (PresentationSource.FromVisual(this)as HwndSource).AddHook(WndProc);
+            (PresentationSource.FromVisual(this) as HwndSource).AddHook(WndProc);
         }
 
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
@@ -1448,7 +1447,7 @@ namespace Telranor.Forms
                         handled = true;                        
                         break;                    
                     case SC_RESTORE:
-                        if (_maximizeOnNextRestoreEvent == true)
+                        if (_maximizeOnNextRestoreEvent)
                         {
                             _maximizeOnNextRestoreEvent = false;
                             handled = true;
@@ -1467,7 +1466,7 @@ namespace Telranor.Forms
                     _logger.Info("Received file path to open: " + filePath);
                     if (WindowState == WindowState.Minimized)
                     {
-                        if (_maximizeOnNextRestoreEvent == true)
+                        if (_maximizeOnNextRestoreEvent)
                         {
                             WindowState = WindowState.Maximized;
                         }

@@ -92,10 +92,7 @@ namespace Telranor.Forms
                 double horizontalOffset = Math.Max((fixedPage.Width - page.Width) / 2, 0);
                 double verticalOffset = Math.Max((fixedPage.Height - page.Height) / 2, 0);
 
-                double bottom = horizontalOffset;
-                double right = verticalOffset;
-
-                fixedPage.Margin = new Thickness(horizontalOffset, verticalOffset, bottom, right);
+                fixedPage.Margin = new Thickness(horizontalOffset, verticalOffset, horizontalOffset, verticalOffset);
                 fixedPage.Children.Add(clonedPage);
 
                 PageContent pageContent = new PageContent();
