@@ -18,9 +18,7 @@ namespace Telranor.Printing
                 delimiters[i + 1] = optionalSeparators[i];
             }
 
-            List<string> strings = new List<string>(combinedString.Split(delimiters, StringSplitOptions.None));
-
-            return strings;
+            return new List<string>(combinedString.Split(delimiters, StringSplitOptions.None));
         }
 
         /// <summary>

@@ -64,7 +64,7 @@ namespace Telranor.Printing.Printers
             if (String.IsNullOrEmpty(targetPdfFileName))
             {
                 // With no configured file name, the PDF takes the form's name. For example
-                // "Report.frm" becomes "Report.pdf".
+                // "Report.gdf" becomes "Report.pdf".
                 targetPdfFileName = Path.GetFileNameWithoutExtension(sourceFormPath) + ".pdf";
             }
 

@@ -17,7 +17,7 @@ namespace Telranor.Printing.Printers
         private string _formPdfPath;
         private string _createdBy;
         private string _documentName;
-        private static readonly Logging.ILog _logger = Logging.LogProvider.GetCurrentClassLogger();
+        private static readonly ILog _logger = LogProvider.GetCurrentClassLogger();
 
         public List<string> Destinations { get { return _destinations; } }
         public bool AutoSend { get; set; }

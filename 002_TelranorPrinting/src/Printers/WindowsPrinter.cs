@@ -70,11 +70,11 @@ namespace Telranor.Printing.Printers
 
         private BackgroundWorker CreatePrintBackgroundWorker()
         {
-            var backgorundPrinter = new BackgroundWorker();
-            backgorundPrinter.DoWork += _printBackgroundWorker_DoWork;
-            backgorundPrinter.RunWorkerCompleted += _printBackgroundWorker_RunWorkerCompleted;
+            var printBackgroundWorker = new BackgroundWorker();
+            printBackgroundWorker.DoWork += _printBackgroundWorker_DoWork;
+            printBackgroundWorker.RunWorkerCompleted += _printBackgroundWorker_RunWorkerCompleted;
 
-            return backgorundPrinter;
+            return printBackgroundWorker;
         }
 
         /// <summary>
@@ -128,7 +128,7 @@ namespace Telranor.Printing.Printers
             // Runs on a thread-pool thread, and the PrintResult placed in e.Result carries the
             // outcome to RunWorkerCompleted.
             var printArgs = e.Argument as PrintArguments;
-            var result = this.Print(printArgs);
+            var result = Print(printArgs);
 
             var printResult = new PrintResult { Printer = this, Result = result };
             e.Result = printResult;

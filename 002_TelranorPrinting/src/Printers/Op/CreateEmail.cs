@@ -3,7 +3,6 @@
  * carries data only, with no behaviour.
  */
 using System.Collections.Generic;
-using Telranor.Printing.Printers.Misc;
 
 namespace Telranor.Printing.Printers.Op
 {
