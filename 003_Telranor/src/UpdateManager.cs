@@ -43,7 +43,7 @@ namespace Telranor.UpdateManager
         CheckAndUpdate,
         JustCheck,
         UpdateService,
-        CheckAndUpdateSerivce,
+        CheckAndUpdateService,
     }
 
     public class UpdateCheckEventArgs : EventArgs
@@ -94,7 +94,7 @@ namespace Telranor.UpdateManager
                     e.Result = RunWyUpdate("/fromservice");
                     break;
 
-                case UpdateType.CheckAndUpdateSerivce:
+                case UpdateType.CheckAndUpdateService:
                     e.Result = RunWyUpdate("/quickcheck /justcheck /noerr");
 
                     // If an update was found then run the update command
@@ -326,7 +326,7 @@ namespace Telranor.UpdateManager
             OnUpdateLogEvent("Checking for updates and updating if available...");
 
             if (_settings.IsServiceMode)
-                return StartBackgroundProcess(UpdateType.CheckAndUpdateSerivce);
+                return StartBackgroundProcess(UpdateType.CheckAndUpdateService);
 
             return StartBackgroundProcess(UpdateType.CheckAndUpdate);
         }
@@ -387,19 +387,19 @@ namespace Telranor.UpdateManager
                 commandLine += serverCommandLine;
             }
 
-            ProcessStartInfo Info = new ProcessStartInfo();
-            Info.WorkingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            Info.FileName = "wyUpdate.exe";
+            ProcessStartInfo startInfo = new ProcessStartInfo();
+            startInfo.WorkingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            startInfo.FileName = "wyUpdate.exe";
 
             if (_settings.IsWyUpdateLogEnabled)
-                AddLoggingToCommandLine(ref commandLine, Info.WorkingDirectory);
+                AddLoggingToCommandLine(ref commandLine, startInfo.WorkingDirectory);
 
-            Info.Arguments = commandLine;
-            Info.WindowStyle = ProcessWindowStyle.Normal;
+            startInfo.Arguments = commandLine;
+            startInfo.WindowStyle = ProcessWindowStyle.Normal;
 
             try
             {
-                OnUpdateLogEvent("Running: " + Info.WorkingDirectory + "\\" + Info.FileName);
+                OnUpdateLogEvent("Running: " + startInfo.WorkingDirectory + "\\" + startInfo.FileName);
 
                 string logCommandLine = commandLine;
                 string proxyPass = SanitizeArgument(_settings.ProxyPass);
@@ -409,10 +409,10 @@ namespace Telranor.UpdateManager
 
                 OnUpdateLogEvent("Command Line: " + logCommandLine);
 
-                using (Process P = Process.Start(Info))
+                using (Process process = Process.Start(startInfo))
                 {
-                    P.WaitForExit();
-                    UpdateCheckResult result = (UpdateCheckResult)P.ExitCode;
+                    process.WaitForExit();
+                    UpdateCheckResult result = (UpdateCheckResult)process.ExitCode;
                     LogUpdateCheckResult(result);
                     return result;
                 }
