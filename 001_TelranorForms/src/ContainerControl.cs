@@ -604,9 +604,9 @@ namespace Telranor.Forms
 				{
 					_shape.Fill = brush;
 				}
-				else if (_content is System.Windows.Controls.Control && _toggleButton == null)
+				else if (_content is System.Windows.Controls.Control control && _toggleButton == null)
 				{
-					((System.Windows.Controls.Control)_content).Background = brush;
+					control.Background = brush;
 				}
 				else
 				{

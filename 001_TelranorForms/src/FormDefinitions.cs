@@ -1,6 +1,3 @@
-using System.Windows;
-using MessageBox = System.Windows.MessageBox;
-
 namespace Telranor.Forms
 {
     /// <summary>
@@ -60,7 +57,7 @@ namespace Telranor.Forms
         None,
 
         /// <summary>
-        /// This indicates the center left (east) location of the item where the 
+        /// This indicates the center left (west) location of the item where the 
         /// selection thumb would appear.
         /// </summary>
         Left,
@@ -84,7 +81,7 @@ namespace Telranor.Forms
         TopRight,
 
         /// <summary>
-        /// This indicates the center right (west) location of the item where the 
+        /// This indicates the center right (east) location of the item where the 
         /// selection thumb would appear.
         /// </summary>
         Right,
@@ -119,18 +116,18 @@ namespace Telranor.Forms
     }
 
     /// <summary>
-    /// These define valid navigation modes for the m_Canvas.
+    /// These define valid navigation modes for the canvas.
     /// </summary>
     public enum NavigationModes
     {
         /// <summary>
-        /// The m_Canvas is in a point and edit mode where the mouse selects and edits
+        /// The canvas is in a point and edit mode where the mouse selects and edits
         /// items on one screen/page
         /// </summary>
         Point,
 
         /// <summary>
-        /// The m_Canvas is in a pan and zoom mode where the user can pan and zoom, but not
+        /// The canvas is in a pan and zoom mode where the user can pan and zoom, but not
         /// select items.
         /// </summary>
         Pan

@@ -40,9 +40,9 @@ namespace Telranor.Forms.Expressions
         {
             _keyValues = keyValues;
             string[] parts = text.Split(new[] { "||" }, System.StringSplitOptions.RemoveEmptyEntries);
-            foreach (var associatedText in parts)
+            foreach (var part in parts)
             {
-                _expressions.Add(new SimpleExpression(associatedText, _keyValues));
+                _expressions.Add(new SimpleExpression(part, _keyValues));
             }
         }
 
@@ -110,9 +110,9 @@ namespace Telranor.Forms.Expressions
             }
 
             var matches = System.Text.RegularExpressions.Regex.Matches(text, @"\{(.*?)\}");
-            foreach (object match1 in matches)
+            foreach (System.Text.RegularExpressions.Match match in matches)
             {
-                string key = ((System.Text.RegularExpressions.Match)match1).Groups[1].Value;
+                string key = match.Groups[1].Value;
                 string value = "0";
                 bool found = keyValuePairs?.TryGetValue(key, out value) == true;
                 if (!found)

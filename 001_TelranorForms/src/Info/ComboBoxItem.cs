@@ -6,7 +6,7 @@ public partial class ComboBoxItem : ListItemBase
 {
     public ComboBoxItem()
     {
-        XmlElementName = "ComboBoxItem";
+        XmlElementName = Control.COMBO_BOX_ITEM_ELEMENT_NAME;
     }
 }
 #endregion

@@ -4,9 +4,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media;
 using System.Xml;
-using IO = System.IO;
 using Path = System.IO.Path;
-using WindowsControls = System.Windows.Controls;
 
 namespace Telranor.Forms.Info {
 

@@ -6,7 +6,7 @@ public partial class ListBoxItem : ListItemBase
 {
     public ListBoxItem()
     {
-        XmlElementName = "ListBoxItem";
+        XmlElementName = Control.LIST_BOX_ITEM_ELEMENT_NAME;
     }
 }
 #endregion

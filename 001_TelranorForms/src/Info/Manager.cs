@@ -335,10 +335,10 @@ namespace Telranor.Forms.Info
             {
                 Form form;
                 Data data;
-                if (formIdOrGuid is int)
+                if (formIdOrGuid is int formId)
                 {
-                    form = _database.LoadTemplate((int)formIdOrGuid);
-                    data = _database.LoadFormData((int)formIdOrGuid);
+                    form = _database.LoadTemplate(formId);
+                    data = _database.LoadFormData(formId);
                 }
                 else
                 {

@@ -22,8 +22,7 @@ namespace Telranor.Forms.Utilities
 
         public string GetStatus()
         {
-            var timeTook = _timer.ElapsedMilliseconds;
-            return $"{_message} - Elapsed Milliseconds: {timeTook}";
+            return $"{_message} - Elapsed Milliseconds: {_timer.ElapsedMilliseconds}";
         }
     }
 }
