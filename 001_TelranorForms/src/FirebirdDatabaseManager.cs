@@ -1,8 +1,6 @@
-using FirebirdSql.Data.FirebirdClient;
 using NLog;
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -287,21 +285,21 @@ namespace Telranor.Forms {
 
             foreach (var saveEvent in form.Data.SaveEvents) {
                 if (!SaveEventExists(saveEvent.Guid)) {
-                    var batchCommand = new List<SqlCommandInfo>();
+                    var commandInfos = new List<SqlCommandInfo>();
 
                     // save_event
-                    batchCommand.Add(PrepareSaveSaveEventCommand(saveEvent, form.Data.Guid));
+                    commandInfos.Add(PrepareSaveSaveEventCommand(saveEvent, form.Data.Guid));
 
                     // fields
                     foreach (var field in saveEvent.Fields) {
                         string fieldGuid;
-                        batchCommand.Add(PrepareSaveFieldCommand(field, saveEvent.Guid, out fieldGuid));
+                        commandInfos.Add(PrepareSaveFieldCommand(field, saveEvent.Guid, out fieldGuid));
                         foreach(var value in field.Values) {
-                            batchCommand.Add(PrepareSaveFieldValueCommand(value, fieldGuid));
+                            commandInfos.Add(PrepareSaveFieldValueCommand(value, fieldGuid));
                         }
                     }
 
-                    success &= _databaseAdapter.ExecuteTransaction(batchCommand);
+                    success &= _databaseAdapter.ExecuteTransaction(commandInfos);
                 }
             }
 
@@ -443,10 +441,10 @@ namespace Telranor.Forms {
                 {"guid", formGuid}
             };
 
-            if (_databaseAdapter.ExecuteReader(sql, parameters, out var dataTable)) {
-                if (dataTable.Count > 0) {
-                    templateGuid = dataTable[0]["TEMPLATE_GUID"] as string;
-                    templateRevision = Convert.ToInt32(dataTable[0]["TEMPLATE_REVISION"]);
+            if (_databaseAdapter.ExecuteReader(sql, parameters, out var rows)) {
+                if (rows.Count > 0) {
+                    templateGuid = rows[0]["TEMPLATE_GUID"] as string;
+                    templateRevision = Convert.ToInt32(rows[0]["TEMPLATE_REVISION"]);
                     return true;
                 }
             }
@@ -476,14 +474,14 @@ namespace Telranor.Forms {
                 {"guid", templateGuid},
                 {"revision", templateRevision}
             };
-            List<Dictionary<string, object>> dataTable;
+            List<Dictionary<string, object>> rows;
 
-            if (_databaseAdapter.ExecuteReader(sql, parameters, out dataTable)) {
-                if (dataTable.Count > 0) {
-                    var revision = Convert.ToInt32(dataTable[0]["REVISION"]);
-                    var formName = dataTable[0]["FORM_NAME"] as string;
-                    var dateCreated = Convert.ToDateTime(dataTable[0]["DATE_CREATED"]).ToLocalTime();
-                    var reader = Info.Reader.FromString(dataTable[0]["XML"] as string);
+            if (_databaseAdapter.ExecuteReader(sql, parameters, out rows)) {
+                if (rows.Count > 0) {
+                    var revision = Convert.ToInt32(rows[0]["REVISION"]);
+                    var formName = rows[0]["FORM_NAME"] as string;
+                    var dateCreated = Convert.ToDateTime(rows[0]["DATE_CREATED"]).ToLocalTime();
+                    var reader = Info.Reader.FromString(rows[0]["XML"] as string);
 
                     newForm._xmlReader = reader;
                     newForm.ReadRootFromXml();
@@ -548,10 +546,10 @@ namespace Telranor.Forms {
             var parameters = new Dictionary<string, object> {
                 {"form_guid", formGuid}
             };
-            List<Dictionary<string, object>> dataTable;
+            List<Dictionary<string, object>> rows;
 
-            if (_databaseAdapter.ExecuteReader(sql, parameters, out dataTable)) {
-                foreach (var record in dataTable) {
+            if (_databaseAdapter.ExecuteReader(sql, parameters, out rows)) {
+                foreach (var record in rows) {
                     var newEntry = new Info.SaveEvent();
 
                     var saveEventGuid = record["GUID"] as string;
@@ -578,10 +576,10 @@ namespace Telranor.Forms {
             var parameters = new Dictionary<string, object> {
                 {"save_event_guid", saveEventGuid}
             };
-            List<Dictionary<string, object>> dataTable;
+            List<Dictionary<string, object>> rows;
 
-            if (_databaseAdapter.ExecuteReader(sql, parameters, out dataTable)) {
-                foreach (var record in dataTable) {
+            if (_databaseAdapter.ExecuteReader(sql, parameters, out rows)) {
+                foreach (var record in rows) {
                     var newField = new Info.Field();
 
                     var fieldGuid = record["GUID"] as string;
@@ -605,10 +603,10 @@ namespace Telranor.Forms {
             var parameters = new Dictionary<string, object> {
                 {"field_guid", fieldGuid}
             };
-            List<Dictionary<string, object>> dataTable;
+            List<Dictionary<string, object>> rows;
 
-            if (_databaseAdapter.ExecuteReader(sql, parameters, out dataTable)) {
-                foreach (var record in dataTable) {
+            if (_databaseAdapter.ExecuteReader(sql, parameters, out rows)) {
+                foreach (var record in rows) {
                     var value = record["FIELD_VALUE"] as string;
 
                     values.Add(value);

@@ -250,7 +250,7 @@ namespace Telranor.Forms
                 _instantRecallSeparator.Visibility = Settings.ShowInstantRecallButton ? Visibility.Visible : Visibility.Collapsed;
             }
 
-            if (!File.Exists(Settings.DEFAULT_CP_CONGIF_PATH))
+            if (!File.Exists(Settings.DEFAULT_CP_CONFIG_PATH))
             {
                 _printButtonTextBlock.Text = "Print";
                 _printButton.ToolTip = "Print... (Ctrl+P)";

@@ -130,8 +130,7 @@ namespace Telranor.Forms
                             rows = new List<Dictionary<string, object>>();
                             while (reader.Read())
                             {
-                                Dictionary<string, object> row = ReaderToDictionary(reader);
-                                rows.Add(row);
+                                rows.Add(ReaderToDictionary(reader));
                             }
                             // Returning inside the using blocks disposes the reader, command and
                             // connection.

@@ -9,7 +9,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Drawing.Imaging;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -1016,7 +1015,7 @@ END
     /// </summary>
     List<Telranor.Forms.Info.SaveEvent> LoadSaveEvents(int formId)
     {
-      List<Telranor.Forms.Info.SaveEvent> retVal = new List<Info.SaveEvent>();
+      List<Telranor.Forms.Info.SaveEvent> retVal = new List<Telranor.Forms.Info.SaveEvent>();
 
       string sqlText = @"SELECT * FROM form_save_events
                 WHERE
@@ -1028,15 +1027,15 @@ END
       List<Dictionary<string, object>> result;
       if (_databaseAdapter.ExecuteReader(sqlText, parameters, out result))
       {
-        foreach (var saveEvent in result)
+        foreach (var saveEventRow in result)
         {
-          Telranor.Forms.Info.SaveEvent newSaveEvent = new Forms.Info.SaveEvent();
+          Telranor.Forms.Info.SaveEvent newSaveEvent = new Telranor.Forms.Info.SaveEvent();
 
-          int saveEventId = Convert.ToInt32(saveEvent["id"]);
-          string saveEventGuid = saveEvent["guid"] as string;
+          int saveEventId = Convert.ToInt32(saveEventRow["id"]);
+          string saveEventGuid = saveEventRow["guid"] as string;
           newSaveEvent.Guid = new Guid(saveEventGuid);
-          newSaveEvent.Author = saveEvent["author"] as string;
-          newSaveEvent.Time = Convert.ToDateTime(saveEvent["date_created"]).ToLocalTime();
+          newSaveEvent.Author = saveEventRow["author"] as string;
+          newSaveEvent.Time = Convert.ToDateTime(saveEventRow["date_created"]).ToLocalTime();
 
           newSaveEvent.Fields = LoadFields(saveEventId);
 
@@ -1054,7 +1053,7 @@ END
     /// </summary>
     List<Telranor.Forms.Info.Field> LoadFields(int saveEventId)
     {
-      List<Telranor.Forms.Info.Field> retVal = new List<Info.Field>();
+      List<Telranor.Forms.Info.Field> retVal = new List<Telranor.Forms.Info.Field>();
 
       string sqlText = @"SELECT form_fields.id, form_fields.name, form_field_values.field_value FROM form_fields, form_field_values 
 WHERE form_field_values.field_id = form_fields.id AND form_fields.save_event_id = @save_event_id;";
@@ -1065,17 +1064,17 @@ WHERE form_field_values.field_id = form_fields.id AND form_fields.save_event_id 
       List<Dictionary<string, object>> result;
       if (_databaseAdapter.ExecuteReader(sqlText, parameters, out result))
       {
-        foreach (var field in result)
+        foreach (var fieldRow in result)
         {
-          int fieldId = Convert.ToInt32(field["id"]);
-          string fieldValue = field["field_value"] as string;
+          int fieldId = Convert.ToInt32(fieldRow["id"]);
+          string fieldValue = fieldRow["field_value"] as string;
 
           var currentField = retVal.FirstOrDefault(f => f.Id == fieldId);
           if (currentField == null)
           {
             currentField = new Telranor.Forms.Info.Field();
             currentField.Id = fieldId;
-            currentField.Name = field["name"] as string;
+            currentField.Name = fieldRow["name"] as string;
             currentField.Values = new List<string>();
             retVal.Add(currentField);
           }

@@ -8,7 +8,7 @@ namespace Telranor.Forms
     {
         private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
 
-        public const string DEFAULT_CP_CONGIF_PATH = @"C:\CAREpoint\CPConfig.xml";
+        public const string DEFAULT_CP_CONFIG_PATH = @"C:\CAREpoint\CPConfig.xml";
         private const string SETTINGS_FILE_NAME = "Settings.xml";
 
         private static XmlSettings _xmlSettings;
@@ -74,7 +74,7 @@ namespace Telranor.Forms
             MaxRecentFormAgeInSeconds = _xmlSettings.GetSetting("max_recent_form_age_in_seconds", 2 * 60 * 60);
             MaxRecentFormCount = _xmlSettings.GetSetting("max_recent_form_count", 0);
             Hl7ExportPath = _xmlSettings.GetSetting("hl7_export_path", "");
-            PrinterConfigPath = _xmlSettings.GetSetting("printer_config_path", DEFAULT_CP_CONGIF_PATH);
+            PrinterConfigPath = _xmlSettings.GetSetting("printer_config_path", DEFAULT_CP_CONFIG_PATH);
             SettingsPassword = _xmlSettings.GetSetting("settings_password", "");
             EditingPassword = _xmlSettings.GetSetting("editing_password", "");
             KeyValueString = _xmlSettings.GetSetting("key_value_string", "");

@@ -1,4 +1,3 @@
-using Newtonsoft.Json;
 using NLog;
 using System;
 using System.IO;

@@ -1,5 +1,4 @@
 using Telranor.Forms.Info;
-using Telranor.Forms.Utilities;
 using Newtonsoft.Json;
 using NLog;
 using System;
